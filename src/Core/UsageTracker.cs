@@ -179,10 +179,10 @@ namespace KidsPCGuard.Core
                 StartSession(now);
                 Accumulate(now);
                 // Resume is announced only if a pause-type notice had fired; forbidden and
-                // period-end latches are not checked.
-                if (_warn1Fired || _warn2Fired || _idleFired || _limitFired)
+                // period-end latches are not checked, and the warnings are no pause.
+                if (_idleFired || _limitFired)
                     Fire(NoticeKind.Resume, "开始计时。");
-                _warn1Fired = _warn2Fired = _idleFired = _limitFired = false;
+                _idleFired = _limitFired = false;
             }
             else
             {
