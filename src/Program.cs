@@ -126,6 +126,7 @@ namespace KidsPCGuard
             {
                 Log.Init(Paths.DataDir);
                 Log.Enabled(true);
+                Watchdog.RecordMain();
 
                 // 清掉退出标记
                 try

@@ -9,15 +9,21 @@ namespace KidsPCGuard
     /// <summary>
     /// 守护助手（--watchdog）：每隔几秒看一眼主程序，没在跑就用 --autostart 拉起来；
     /// 看到退出标记（Paths.ShutdownFlag，家长正常退出或卸载时写）就自己退出。
-    /// 同一时间只跑一个：自己的进程号记在数据目录的 watchdog.pid 里。
+    /// 主程序与守护助手各把进程号记在数据目录的 guard.pid / watchdog.pid 里，
+    /// 靠它判断对方是否还活着，所以守护助手只跑一个，也不会拉起第二个主程序。
     /// </summary>
     internal static class Watchdog
     {
         private const int CheckSeconds = 3;
 
-        private static string PidFile
+        private static string WatchdogPidFile
         {
             get { return Path.Combine(Paths.DataDir, "watchdog.pid"); }
+        }
+
+        private static string MainPidFile
+        {
+            get { return Path.Combine(Paths.DataDir, "guard.pid"); }
         }
 
         public static int Run()
@@ -28,72 +34,65 @@ namespace KidsPCGuard
                 Log.Info("守护助手已在运行，本次启动放弃");
                 return 0;
             }
-            int self = Process.GetCurrentProcess().Id;
-            File.WriteAllText(PidFile, self.ToString());
-            Log.Info("守护助手启动 (pid " + self + ")");
-            try
+            WritePid(WatchdogPidFile);
+            Log.Info("守护助手启动 (pid " + Process.GetCurrentProcess().Id + ")");
+            while (true)
             {
-                while (true)
+                if (File.Exists(Paths.ShutdownFlag))
                 {
-                    if (File.Exists(Paths.ShutdownFlag))
-                    {
-                        Log.Info("检测到退出标记，守护助手退出");
-                        return 0;
-                    }
-                    if (!IsMainRunning(self))
-                    {
-                        Log.Warn("主程序不在运行，守护助手重新拉起");
-                        Process.Start(new ProcessStartInfo(Paths.ExePath, "--autostart") { UseShellExecute = false });
-                    }
-                    Thread.Sleep(CheckSeconds * 1000);
+                    Log.Info("检测到退出标记，守护助手退出");
+                    return 0;
                 }
-            }
-            finally
-            {
-                try { if (ReadPid() == self) File.Delete(PidFile); } catch { }
+                if (!IsAlive(MainPidFile))
+                {
+                    Log.Warn("主程序不在运行，守护助手重新拉起");
+                    WritePid(MainPidFile, Process.Start(new ProcessStartInfo(Paths.ExePath, "--autostart") { UseShellExecute = false }).Id);
+                }
+                Thread.Sleep(CheckSeconds * 1000);
             }
         }
 
-        /// <summary>另一个守护助手是否在跑（pid 文件里的进程还活着，且是本程序）。</summary>
+        /// <summary>主程序启动时登记自己。</summary>
+        public static void RecordMain()
+        {
+            WritePid(MainPidFile, Process.GetCurrentProcess().Id);
+        }
+
+        /// <summary>另一个守护助手是否在跑。</summary>
         public static bool IsRunning()
         {
-            int pid = ReadPid();
-            if (pid <= 0 || pid == Process.GetCurrentProcess().Id) return false;
+            return IsAlive(WatchdogPidFile);
+        }
+
+        private static void WritePid(string path)
+        {
+            WritePid(path, Process.GetCurrentProcess().Id);
+        }
+
+        private static void WritePid(string path, int pid)
+        {
+            try { File.WriteAllText(path, pid.ToString()); }
+            catch (Exception ex) { Log.Warn("写进程号失败: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// 文件里记的进程还活着，且是在写文件之前启动的（进程号被别的程序重用时启动时间会更晚）。
+        /// 自己不算。
+        /// </summary>
+        private static bool IsAlive(string path)
+        {
             try
             {
+                int pid;
+                if (!File.Exists(path) || !int.TryParse(File.ReadAllText(path).Trim(), out pid)) return false;
+                if (pid == Process.GetCurrentProcess().Id) return false;
                 using (Process p = Process.GetProcessById(pid))
-                    return !p.HasExited && p.ProcessName == Process.GetCurrentProcess().ProcessName;
+                    return !p.HasExited && p.StartTime <= File.GetLastWriteTime(path).AddSeconds(2);
             }
             catch
             {
                 return false;
             }
-        }
-
-        private static int ReadPid()
-        {
-            try
-            {
-                int pid;
-                return File.Exists(PidFile) && int.TryParse(File.ReadAllText(PidFile).Trim(), out pid) ? pid : 0;
-            }
-            catch
-            {
-                return 0;
-            }
-        }
-
-        /// <summary>除自己以外还有没有同名进程（守护助手只有自己一个，其余就是主程序）。</summary>
-        private static bool IsMainRunning(int self)
-        {
-            Process[] ps = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
-            bool found = false;
-            foreach (Process p in ps)
-            {
-                if (p.Id != self) found = true;
-                p.Dispose();
-            }
-            return found;
         }
     }
 }
