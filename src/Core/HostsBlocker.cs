@@ -30,9 +30,20 @@ namespace KidsPCGuard.Core
             }
         }
 
+        /// <summary>能不能改 hosts：要有管理员权限，而且找得到系统的 hosts 文件。</summary>
         public static bool HasAdminPrivilege
         {
-            get { return AutoStart.IsElevated; }
+            get
+            {
+                try
+                {
+                    return Paths.HostsFile.Length > 0 && AutoStart.IsElevated;
+                }
+                catch (ArgumentException)
+                {
+                    return false;
+                }
+            }
         }
 
         /// <summary>

@@ -464,8 +464,10 @@ namespace KidsPCGuard.UI {
 
         public List<string> Items { get { return _items; } }
         public void SetItems(IEnumerable<string> items) {
+            // Cleaned before clearing, so handing in Items itself keeps its entries.
+            List<string> clean = Json.Clean(items);
             _items.Clear();
-            if (items != null) _items.AddRange(Json.Clean(items));
+            _items.AddRange(clean);
             Rebuild();
         }
         public void SetHint(string text) {

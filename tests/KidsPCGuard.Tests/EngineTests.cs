@@ -111,7 +111,7 @@ namespace KidsPCGuard.Tests
             List<NoticeKind> seen = new List<NoticeKind>();
             e.Tracker.Notice += delegate(object s, NoticeEventArgs a) { seen.Add(a.Kind); };
             Run(e, 0, 200, 0);
-            Assert.Equal(1, seen.FindAll(k => k == NoticeKind.Warning).Count);
+            Assert.Single(seen.FindAll(k => k == NoticeKind.Warning));
             Assert.DoesNotContain(NoticeKind.Resume, seen);
         }
 

@@ -267,6 +267,7 @@ namespace KidsPCGuard.UI.Pages
                 _lockOnExhausted.Value = cfg.LockOnExhausted;
                 _lockDelay.SetValueSilent(cfg.LockDelaySeconds);
                 _killBrowsers.Value = cfg.KillBrowsersOnExhausted;
+                _lockForbidden.Value = cfg.LockInForbiddenPeriod;
             }
             finally { _loading = false; }
             LayoutAll();
@@ -275,6 +276,8 @@ namespace KidsPCGuard.UI.Pages
 
         private void SaveRow(DayOfWeek day)
         {
+            // A row being filled by Load raises this too; only the parent's edits are saved.
+            if (_loading) return;
             // Works only because Build adds rows in DayOfWeek order 0..6, so _rows[(int)day] is
             // that day's row.
             var row = _rows[(int)day];
@@ -300,6 +303,7 @@ namespace KidsPCGuard.UI.Pages
                 cfg.LockOnExhausted = _lockOnExhausted.Value;
                 cfg.LockDelaySeconds = _lockDelay.Value;
                 cfg.KillBrowsersOnExhausted = _killBrowsers.Value;
+                cfg.LockInForbiddenPeriod = _lockForbidden.Value;
             });
             _engine.OnConfigChanged();
         }

@@ -676,6 +676,10 @@ namespace KidsPCGuard.UI.Pages
             {
                 Msg.Warn(this, "设置失败", "写入注册表失败，请以管理员身份运行。");
             }
+            else
+            {
+                _store.Mutate(c => { c.AutoStart = want; });
+            }
             Load();
         }
 
@@ -692,6 +696,7 @@ namespace KidsPCGuard.UI.Pages
                     return;
                 }
                 AutoStart.RemoveWatchdogTask();
+                _store.Mutate(c => { c.WatchdogEnabled = false; });
             }
             else
             {
@@ -706,6 +711,7 @@ namespace KidsPCGuard.UI.Pages
                 }
                 else
                 {
+                    _store.Mutate(c => { c.WatchdogEnabled = true; });
                     Msg.Info(this, "已开启", "守护进程会在每次登录时自动启动，主程序被关掉后几秒内自动拉起。");
                 }
             }

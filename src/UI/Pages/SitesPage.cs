@@ -24,6 +24,7 @@ namespace KidsPCGuard.UI.Pages
         /// another toggle or click call back in.
         /// </summary>
         private bool _applying;
+        private bool _loading;
         private readonly List<FlatButton> _actionRow = new List<FlatButton>();
 
         public SitesPage(GuardEngine engine)
@@ -102,6 +103,7 @@ namespace KidsPCGuard.UI.Pages
             _sites.SetBounds(22, 56, 0, 150);
             _sites.SetHint("输入网址或域名后回车，例如 douyin.com 或 https://www.bilibili.com");
             list.Controls.Add(_sites);
+            _sites.ListChanged += delegate { Save(); };
 
             _applyBtn = new FlatButton { Text = "立即应用" };
             _applyBtn.Click += delegate { ApplyNow(); };
@@ -237,15 +239,24 @@ namespace KidsPCGuard.UI.Pages
         private void Load()
         {
             var c = _store.Current;
-            _sites.SetItems(c.BlockedSites);
-            _hostsOn.Value = c.HostsBlockEnabled;
-            _titleOn.Value = c.TitleWatchEnabled;
+            _loading = true;
+            try
+            {
+                _sites.SetItems(c.BlockedSites);
+                _hostsOn.Value = c.HostsBlockEnabled;
+                _titleOn.Value = c.TitleWatchEnabled;
+            }
+            finally
+            {
+                _loading = false;
+            }
             UpdateStatus();
             LayoutAll();
         }
 
         private void Save()
         {
+            if (_loading) return;
             // Values are copied out before Mutate so the lambda captures a snapshot, not the live
             // editor list.
             var sites = new List<string>(_sites.Items);
