@@ -1,0 +1,67 @@
+using System.IO;
+using KidsPCGuard.Core;
+using Microsoft.Win32;
+using Xunit;
+
+namespace KidsPCGuard.Tests
+{
+    /// <summary>The command-line modes that end by themselves, run as the program runs them.</summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void SetPasswordThenVerify()
+        {
+            Fixture.FreshStore();
+            string output;
+            Assert.Equal(2, Fixture.RunProgram("--setpassword abc", out output));
+            Assert.Equal(0, Fixture.RunProgram("--setpassword abcd1234 --hint 生日", out output));
+            Assert.Equal(0, Fixture.RunProgram("--verify abcd1234", out output));
+            Assert.Contains("OK", output);
+            Assert.Equal(1, Fixture.RunProgram("--verify abcd", out output));
+            Assert.Contains("FAIL", output);
+            Assert.Equal("生日", new ConfigStore().Hint);
+        }
+
+        [Fact]
+        public void SelfTestOnAFreshDataFolderReportsTheMissingPassword()
+        {
+            Fixture.FreshStore();
+            string report = Path.Combine(Paths.DataDir, "selftest.txt");
+            string output;
+            Assert.Equal(1, Fixture.RunProgram("--selftest --out \"" + report + "\"", out output));
+            Assert.Contains("家长密码", File.ReadAllText(report));
+
+            Fixture.RunProgram("--setpassword abcd1234", out output);
+            Assert.Equal(0, Fixture.RunProgram("--selftest", out output));
+            Assert.Contains("SELFTEST OK", output);
+        }
+
+        [Fact]
+        public void LintWritesItsReport()
+        {
+            Fixture.FreshStore();
+            string report = Path.Combine(Paths.DataDir, "lint.txt");
+            string output;
+            int rc = Fixture.RunProgram("--lint --out \"" + report + "\"", out output);
+            string text = File.ReadAllText(report);
+            Assert.True(rc == 0, text);
+            Assert.Contains("LAYOUT OK", text);
+        }
+
+        [Fact]
+        public void AutoStartRegistersAndRemovesTheRunKeyAndTheTask()
+        {
+            Fixture.FreshStore();
+            Assert.True(AutoStart.SetAutoStart(true, false));
+            Assert.True(AutoStart.IsAutoStartSet());
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.EndsWith("--autostart", (string)k.GetValue("KidsPCGuard"));
+            Assert.True(AutoStart.SetWatchdogTask(true));
+            Assert.True(AutoStart.IsWatchdogTaskInstalled());
+
+            AutoStart.RemoveAll();
+            Assert.False(AutoStart.IsAutoStartSet());
+            Assert.False(AutoStart.IsWatchdogTaskInstalled());
+        }
+    }
+}
