@@ -225,6 +225,8 @@ namespace KidsPCGuard.UI.Pages
                 _ringCaption.Text = "已用 " + (s.UsedSeconds / 60) + " / " + s.LimitMinutes + " 分钟" +
                                     (s.BonusMinutes > 0 ? "（含加时 " + s.BonusMinutes + " 分钟）" : "");
             }
+            // The ring's fields do not repaint it by themselves.
+            _ring.Invalidate();
             _stateLine.Text = s.ReasonText;
             // Green means time is being counted; red is kept for the case where the limit is
             // reached, and any other pause shows in the warning colour.
