@@ -146,7 +146,7 @@ namespace KidsPCGuard.Core
             if (!cfg.HostsBlockEnabled || cfg.BlockedSites == null || cfg.BlockedSites.Count == 0) return;
             if (HostsBlocker.CurrentEntryCount() >= HostsBlocker.BuildEntries(cfg.BlockedSites).Count) return;
             HostsBlocker.Result r = HostsBlocker.Apply(cfg.BlockedSites);
-            Log.Info("hosts 规则缺失，已补回：" + r.Message);
+            Log.Info("hosts 规则缺失，重新写入：" + r.Message);
         }
 
         public GuardStatus Snapshot()

@@ -169,6 +169,7 @@ namespace KidsPCGuard.UI
             catch (Exception ex) { Log.Warn("写退出标记失败: " + ex.Message); }
             Log.Info("家长从托盘退出程序");
             _exiting = true;
+            Close();
             Application.Exit();
         }
 
