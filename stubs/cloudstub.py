@@ -77,7 +77,7 @@ class Handler(BaseHTTPRequestHandler):
                 ok = bool(p and p["Confirmed"] and p["Device"] == q.get("device"))
                 return self.reply(200, {"Paired": ok, "Bound": ok})
             if method == "POST" and path.endswith("/api/report"):
-                if TOKENS.get(device) != self.headers.get("X-Device-Token"):
+                if device not in TOKENS or TOKENS[device] != self.headers.get("X-Device-Token"):
                     return self.reply(401, {"Error": "device not paired"})
                 b = self.body()
                 if b is None:
