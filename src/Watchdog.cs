@@ -34,7 +34,7 @@ namespace KidsPCGuard
                 Log.Info("守护助手已在运行，本次启动放弃");
                 return 0;
             }
-            WritePid(WatchdogPidFile);
+            WritePid(WatchdogPidFile, Process.GetCurrentProcess().Id);
             Log.Info("守护助手启动 (pid " + Process.GetCurrentProcess().Id + ")");
             while (true)
             {
@@ -62,11 +62,6 @@ namespace KidsPCGuard
         public static bool IsRunning()
         {
             return IsAlive(WatchdogPidFile);
-        }
-
-        private static void WritePid(string path)
-        {
-            WritePid(path, Process.GetCurrentProcess().Id);
         }
 
         private static void WritePid(string path, int pid)

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace KidsPCGuard.Core
 {
@@ -29,11 +27,7 @@ namespace KidsPCGuard.Core
                 {
                     Log.Warn("读取设备标识失败: " + ex.Message);
                 }
-                byte[] buf = new byte[16];
-                using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) rng.GetBytes(buf);
-                StringBuilder sb = new StringBuilder(32);
-                foreach (byte b in buf) sb.Append(b.ToString("x2"));
-                _id = sb.ToString();
+                _id = SyncAgent.RandomHex(16);
                 try { File.WriteAllText(path, _id); }
                 catch (Exception ex) { Log.Warn("保存设备标识失败: " + ex.Message); }
                 return _id;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using KidsPCGuard.UI;
@@ -244,12 +243,9 @@ namespace KidsPCGuard.Core
 
         private string NewToken()
         {
-            byte[] buf = new byte[24];
-            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) rng.GetBytes(buf);
-            StringBuilder sb = new StringBuilder(48);
-            foreach (byte b in buf) sb.Append(b.ToString("x2"));
-            lock (_tokens) _tokens[sb.ToString()] = DateTime.Now.AddHours(TokenHours);
-            return sb.ToString();
+            string token = SyncAgent.RandomHex(24);
+            lock (_tokens) _tokens[token] = DateTime.Now.AddHours(TokenHours);
+            return token;
         }
 
         private bool Authorized(HttpListenerContext ctx)

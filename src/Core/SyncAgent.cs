@@ -704,7 +704,7 @@ namespace KidsPCGuard.Core
             return sb.ToString();
         }
 
-        private static string RandomHex(int bytes)
+        internal static string RandomHex(int bytes)
         {
             byte[] buf = new byte[bytes];
             using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
