@@ -26,7 +26,7 @@ namespace KidsPCGuard.UI
             ControlBox = false;
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Theme.Surface;
-            ClientSize = new Size(430, 340);
+            ClientSize = new Size(430, 380);
             Font = Theme.Body;
             ShowInTaskbar = false;
             TopMost = true;

@@ -182,15 +182,15 @@ namespace KidsPCGuard.UI
             // configured first.
             _weekdayLimit.Value = PreviewWeekday;
             _weekendLimit.Value = PreviewWeekend;
-            AddFieldLabel("工作日每日上限（分钟）", y);
-            AddFieldLabel("周末每日上限（分钟）", y);
+            AddFieldLabel("工作日每日上限（分钟）", 32, y, colW);
+            AddFieldLabel("周末每日上限（分钟）", 32 + colW + 12, y, colW);
             y += 72;
 
-            AddFieldLabel("允许使用的起始时间", y);
+            AddFieldLabel("允许使用的起始时间", 32, y, colW);
             _startBox.SetBounds(32, y + 22, colW, 40);
             _startBox.Inner.Text = "16:00";
             _page.Controls.Add(_startBox);
-            AddFieldLabel("结束时间", y);
+            AddFieldLabel("结束时间", 32 + colW + 12, y, colW);
             _endBox.SetBounds(32 + colW + 12, y + 22, colW, 40);
             _endBox.Inner.Text = "21:00";
             _page.Controls.Add(_endBox);
@@ -323,13 +323,18 @@ namespace KidsPCGuard.UI
 
         private void AddFieldLabel(string text, int y)
         {
+            AddFieldLabel(text, 32, y, 456);
+        }
+
+        private void AddFieldLabel(string text, int x, int y, int w)
+        {
             Label l = new Label();
             l.Text = text;
             l.Font = Theme.Small;
             l.ForeColor = Theme.TextMuted;
             l.BackColor = Color.Transparent;
             l.AutoSize = false;
-            l.SetBounds(32, y, 456, 20);
+            l.SetBounds(x, y, w, 20);
             _page.Controls.Add(l);
         }
     }

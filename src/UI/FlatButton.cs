@@ -7,12 +7,17 @@ namespace KidsPCGuard.UI
     /// <summary>扁平圆角按钮。只设 Text 时是主色按钮；Fill / HoverFill / PressFill / Outline 可覆盖。</summary>
     internal class FlatButton : Button
     {
-        public Color Fill = Theme.Accent;
-        public Color HoverFill = Theme.AccentDark;
-        public Color PressFill = Theme.AccentDark;
-        public Color OutlineColor = Theme.BorderStrong;
-        public Color TextColor = Color.White;
-        public bool Outline;
+        private Color _fill = Theme.Accent, _hoverFill = Theme.AccentDark, _pressFill = Theme.AccentDark;
+        private Color _outlineColor = Theme.BorderStrong, _textColor = Color.White;
+        private bool _outline;
+
+        // 改了样式立刻重画。
+        public Color Fill { get { return _fill; } set { _fill = value; Invalidate(); } }
+        public Color HoverFill { get { return _hoverFill; } set { _hoverFill = value; Invalidate(); } }
+        public Color PressFill { get { return _pressFill; } set { _pressFill = value; Invalidate(); } }
+        public Color OutlineColor { get { return _outlineColor; } set { _outlineColor = value; Invalidate(); } }
+        public Color TextColor { get { return _textColor; } set { _textColor = value; Invalidate(); } }
+        public bool Outline { get { return _outline; } set { _outline = value; Invalidate(); } }
 
         private bool _hover, _press;
 

@@ -99,6 +99,8 @@ namespace KidsPCGuard.UI
                 Refresh2();
             };
             card.Controls.Add(_revertBtn);
+            // The description lies below the buttons that share its row, so the whole button takes the click.
+            d1.SendToBack();
 
             var card2 = new CardPanel();
             card2.SetBounds(26, 230, 428, 74);

@@ -123,7 +123,6 @@ namespace KidsPCGuard.UI
                 FlatButton b = _nav[kv.Key];
                 b.Fill = on ? Theme.Accent : Color.Transparent;
                 b.TextColor = on ? Color.White : ColorTranslator.FromHtml("#C8D0DF");
-                b.Invalidate();
                 if (on) _current = kv.Key;
             }
             try

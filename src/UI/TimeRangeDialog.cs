@@ -57,7 +57,7 @@ namespace KidsPCGuard.UI
             lblFrom.Text = "从";
             lblFrom.BackColor = Color.Transparent;
             lblFrom.ForeColor = Theme.TextMuted;
-            lblFrom.SetBounds(26, 56, 200, 20);
+            lblFrom.SetBounds(26, 56, 150, 20);
             Controls.Add(lblFrom);
 
             var lblTo = new Label();
@@ -124,6 +124,7 @@ namespace KidsPCGuard.UI
             c.DropDownStyle = ComboBoxStyle.DropDownList;
             c.Font = Theme.Body;
             c.SetBounds(x, y, 52, 32);
+            Controls.Add(c);
         }
 
         /// <summary>

@@ -72,6 +72,28 @@ namespace KidsPCGuard.Tests
             Assert.Equal(new[] { "example.org", "example.com" }, new ConfigStore().Current.BlockedSites);
         }
 
+        [Fact]
+        public void TimeRangeDialogPicksTheRangeInItsFourBoxes()
+        {
+            using (TimeRangeDialog d = new TimeRangeDialog(16 * 60, 21 * 60, "添加允许使用时段"))
+            {
+                List<ComboBox> boxes = new List<ComboBox>();
+                Control ok = null, preview = null;
+                foreach (Control c in d.Controls)
+                {
+                    if (c is ComboBox) boxes.Add((ComboBox)c);
+                    if (c.Text == "确定") ok = c;
+                }
+                Assert.Equal(4, boxes.Count);
+                boxes[0].SelectedItem = "08"; boxes[1].SelectedItem = "05"; boxes[2].SelectedItem = "10"; boxes[3].SelectedItem = "30";
+                foreach (Control c in d.Controls) if (c.Text.StartsWith("08:05 - 10:30")) preview = c;
+                Assert.NotNull(preview);
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ok, new object[] { EventArgs.Empty });
+                Assert.Equal(8 * 60 + 5, d.StartMinutes);
+                Assert.Equal(10 * 60 + 30, d.EndMinutes);
+            }
+        }
+
         private static T Find<T>(Control root) where T : Control
         {
             foreach (Control c in root.Controls)

@@ -72,6 +72,8 @@ namespace KidsPCGuard.UI.Pages
             pl.AutoSize = false; pl.SetBounds(656, 17, 200, 22);
             wcard.Controls.Add(pl);
             _pauseLabel = pl;
+            // The card title, added first, spans the card width; the switch and its label go above it.
+            _pauseOnWhite.BringToFront(); pl.BringToFront();
 
             _white.ListChanged += delegate { SaveWhite(); };
             _pauseOnWhite.ValueChanged += delegate { SaveWhite(); };

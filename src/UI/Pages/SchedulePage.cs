@@ -380,21 +380,19 @@ namespace KidsPCGuard.UI.Pages
         private void LayoutWarnCard()
         {
             if (_warn2 == null || _cardWarn == null) return;
-            // Needs at least 560 px, the x where the second column was first placed. For example,
-            // with cw = 1000: half = 500, leftEnd = max(300, 300) = 300, and _warn2 moves to x =
-            // 490.
+            // Needs at least 560 px, the x where the second column was first placed. The second
+            // column starts 24 px right of the first stepper, or at half - 200 on a wider card.
+            // For example, with cw = 856: leftEnd = max(428, 228) = 428, and _warn2 moves to x =
+            // 638.
             int cw = _cardWarn.Width; if (cw < 560) return;
             int half = cw / 2;
-            int leftEnd = Math.Max(300, half - 200);
+            int leftEnd = Math.Max(_warn1.Right + 24, half - 200);
             foreach (Control c in _cardWarn.Controls)
             {
-                // Picks out controls on the caption row by their top coordinate. Captions are
-                // placed at y + 4 = 60 by NewStepperAt.
-                if (c.Top == 60)
-                {
-                    if (c == _warn2) c.Left = leftEnd + 190;
-                    else if (c is Label && c.Left == 560) c.Left = leftEnd;
-                }
+                // The second stepper and its caption, the label NewStepperAt gave the same text;
+                // the stepper sits labelW + 10 = 210 px right of its caption.
+                if (c == _warn2) c.Left = leftEnd + 210;
+                else if (c is Label && c.Text == _warn2.Caption) c.Left = leftEnd;
             }
             if (_warnHint != null) _warnHint.Width = cw - 44;
         }
