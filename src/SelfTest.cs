@@ -46,10 +46,13 @@ namespace KidsPCGuard
                 if (!cfg.Initialized || string.IsNullOrEmpty(cfg.PasswordHash))
                     problems.Add("还没有设置家长密码（首次运行向导未完成）");
 
+                // 引擎没走过节拍：今日用量取今天的使用记录，状态按规则对这个用量判定。
                 GuardEngine engine = new GuardEngine(ConfigStore.Instance);
-                GuardStatus s = engine.Snapshot();
-                info.Add("引擎快照：" + s.ReasonText + "，今日已用 " + TimeEngine.HumanDuration(s.UsedSeconds) +
-                         (s.Unlimited ? "（不限时）" : " / 上限 " + s.LimitMinutes + " 分钟"));
+                DateTime now = DateTime.Now;
+                int used = engine.Stats.Load(TimeEngine.DateKey(now)).TotalSeconds;
+                int limit = engine.Time.EffectiveLimitMinutes(now);
+                info.Add("引擎快照：" + TimeEngine.DescribeReason(engine.Time.Evaluate(now, used, 0, "")) + "，今日已用 " + TimeEngine.HumanDuration(used) +
+                         (limit <= 0 ? "（不限时）" : " / 上限 " + limit + " 分钟"));
 
                 int total = 0;
                 foreach (DayUsage d in engine.Stats.Recent(7)) total += d.TotalSeconds;

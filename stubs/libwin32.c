@@ -32,11 +32,12 @@ static Display *display(void)
     return dpy;
 }
 
-/* The clock Mono's Environment.TickCount reads, in milliseconds. */
+/* A millisecond tick that never runs ahead of Mono's Environment.TickCount (0..4 ms behind it),
+ * so TickCount minus dwTime never wraps below zero right after an input. */
 static uint32_t tick_ms(void)
 {
     struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &ts);
     return (uint32_t)(ts.tv_sec * 1000ULL + ts.tv_nsec / 1000000ULL);
 }
 

@@ -52,8 +52,8 @@ namespace KidsPCGuard.Core
             _timer.Interval = TickMs;
             _timer.Tick += delegate { Tick(); };
             _timer.Start();
+            // 第一拍由计时器在消息循环里走，那时主窗口已订阅 Tracker.Notice，开机就到点的提醒不会丢。
             Log.Info("管控引擎已启动");
-            Tick();
         }
 
         /// <summary>停止计时并把正在进行的片段存盘，正常退出不丢时间。</summary>
@@ -164,7 +164,9 @@ namespace KidsPCGuard.Core
             s.BonusMinutes = _time.BonusMinutesFor(now);
             DayUsage today = _tracker.Today;
             s.SessionCount = (today == null ? 0 : today.Sessions.Count) + (_tracker.CurrentSession != null ? 1 : 0);
-            s.ContinuousSeconds = _tracker.SessionSeconds;
+            // 休息中没有进行中的片段：连续使用时长取被休息打断的那一段。
+            s.ContinuousSeconds = _tracker.InBreak && today != null && today.Sessions.Count > 0
+                ? today.Sessions[today.Sessions.Count - 1].Seconds : _tracker.SessionSeconds;
             s.InBreak = _tracker.InBreak;
             s.BreakSecondsLeft = _tracker.BreakSecondsLeft(now);
             s.CurrentAppText = AppNames.Friendly(_tracker.ForegroundApp);

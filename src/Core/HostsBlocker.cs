@@ -103,7 +103,7 @@ namespace KidsPCGuard.Core
             {
                 string path = Paths.HostsFile;
                 string text = File.Exists(path) ? File.ReadAllText(path) : "";
-                if (!File.Exists(Paths.HostsBackup)) File.WriteAllText(Paths.HostsBackup, text, Encoding.UTF8);
+                if (!File.Exists(Paths.HostsBackup)) File.WriteAllBytes(Paths.HostsBackup, File.Exists(path) ? File.ReadAllBytes(path) : new byte[0]);
                 List<string> entries = BuildEntries(sites);
                 string nl = text.Contains("\r\n") || text.Length == 0 ? "\r\n" : "\n";
                 StringBuilder sb = new StringBuilder(StripOurs(text).TrimEnd('\r', '\n'));

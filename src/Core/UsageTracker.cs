@@ -158,12 +158,7 @@ namespace KidsPCGuard.Core
             if (InBreak && cfg.BreakMinutes > 0)
             {
                 TimeSpan bs = now - _breakStart;
-                if (bs.TotalMinutes >= cfg.BreakMinutes)
-                {
-                    _breakStart = DateTime.MinValue;
-                    _standUpFired = false; // 允许休息后再次提醒起身
-                    Fire(NoticeKind.BreakEnd, "休息结束，可以继续使用了。");
-                }
+                if (bs.TotalMinutes >= cfg.BreakMinutes) EndBreak();
             }
 
             // 3. 计时器：用真实流逝时间累计
@@ -213,6 +208,15 @@ namespace KidsPCGuard.Core
 
             // 9. 周期性落盘
             if ((now - _lastFlush).TotalSeconds >= 20) Flush();
+        }
+
+        /// <summary>结束休息：到点时，或家长在休息界面验证密码后提前结束；不在休息中时什么也不做。</summary>
+        public void EndBreak()
+        {
+            if (!InBreak) return;
+            _breakStart = DateTime.MinValue;
+            _standUpFired = false; // 允许休息后再次提醒起身
+            Fire(NoticeKind.BreakEnd, "休息结束，可以继续使用了。");
         }
 
         // ----------------------- 内部逻辑 -----------------------

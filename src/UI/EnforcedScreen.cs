@@ -249,6 +249,7 @@ namespace KidsPCGuard.UI
         void OnUnlock(object sender, EventArgs e)
         {
             if (!PasswordDialog.Ask(this, "家长验证", "请输入家长密码。", true)) return;
+            _engine.Tracker.EndBreak();
             using (ParentControlDialog dlg = new ParentControlDialog(_engine))
             {
                 dlg.ShowDialog(this);

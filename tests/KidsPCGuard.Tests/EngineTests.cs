@@ -116,6 +116,36 @@ namespace KidsPCGuard.Tests
         }
 
         [Fact]
+        public void BreakShowsTheEndedSessionAndTheParentCanEndIt()
+        {
+            GuardEngine e = NewEngine(delegate(AppConfig c, DayRule d) { c.MaxContinuousMinutes = 1; c.BreakMinutes = 10; });
+            Run(e, 0, 70, 0);
+            GuardStatus s = e.Snapshot();
+            Assert.True(s.InBreak);
+            Assert.Equal(60, s.ContinuousSeconds);
+
+            // the parent passed the password on the break screen
+            e.Tracker.EndBreak();
+            Run(e, 80, 130, 0);
+            Assert.Equal(PauseReason.None, e.Tracker.Reason);
+            Run(e, 140, 150, 0);
+            Assert.True(e.Tracker.InBreak);
+        }
+
+        [Fact]
+        public void NoticesOfTheFirstTickReachWhoSubscribesAfterStart()
+        {
+            GuardEngine e = NewEngine(delegate(AppConfig c, DayRule d) { d.LimitMinutes = 2; });
+            e.Start();
+            List<NoticeKind> seen = new List<NoticeKind>();
+            e.Tracker.Notice += delegate(object s, NoticeEventArgs a) { seen.Add(a.Kind); };
+            Stopwatch w = Stopwatch.StartNew();
+            while (seen.Count == 0 && w.ElapsedMilliseconds < 5000) System.Windows.Forms.Application.DoEvents();
+            e.Stop();
+            Assert.Contains(NoticeKind.Warning, seen);
+        }
+
+        [Fact]
         public void BlockedProgramIsEnded()
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;

@@ -34,6 +34,15 @@ namespace KidsPCGuard.Tests
             Fixture.RunProgram("--setpassword abcd1234", out output);
             Assert.Equal(0, Fixture.RunProgram("--selftest", out output));
             Assert.Contains("SELFTEST OK", output);
+
+            // today's stored record and the rules for it: 754 s against a 10-minute limit
+            ConfigStore store = new ConfigStore();
+            store.Mutate(delegate(AppConfig c) { store.GetDay(System.DateTime.Now.DayOfWeek).LimitMinutes = 10; });
+            DayUsage day = DayUsage.Empty(System.DateTime.Now);
+            day.TotalSeconds = 754;
+            new StatsStore().Save(day);
+            Fixture.RunProgram("--selftest", out output);
+            Assert.Contains("今天的时长已用完，今日已用 12 分 34 秒 / 上限 10 分钟", output);
         }
 
         [Fact]

@@ -712,6 +712,7 @@ namespace KidsPCGuard.UI.Pages
                 else
                 {
                     _store.Mutate(c => { c.WatchdogEnabled = true; });
+                    AutoStart.EnsureWatchdogRunning();
                     Msg.Info(this, "已开启", "守护进程会在每次登录时自动启动，主程序被关掉后几秒内自动拉起。");
                 }
             }
