@@ -52,11 +52,9 @@ namespace KidsPCGuard
             sub.SetBounds(26, 52, 418, 40);
             Controls.Add(sub);
 
+            // 默认不保留记录（最干净）；要保留时家长自己勾选。hosts 一项与它无关，始终可改。
             StyleCheck(_keepRecords,
-                "把使用记录导出到桌面后，再删除程序", 104, true);
-            // The hosts option is enabled only while record keeping is checked; unchecking it
-            // leaves the hosts box at its last value while greyed out.
-            _keepRecords.CheckedChanged += delegate { _restoreHosts.Enabled = _keepRecords.Checked; };
+                "把使用记录导出到桌面后，再删除程序", 104, false);
             Controls.Add(_keepRecords);
 
             StyleCheck(_restoreHosts,

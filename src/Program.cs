@@ -69,6 +69,12 @@ namespace KidsPCGuard
 
         private static int SetPasswordFromArgs(string[] args, int i)
         {
+            // 命令行重置不问旧密码，所以只允许管理员（家长）来做；孩子的普通账户会被拒绝。
+            if (!AutoStart.IsElevated)
+            {
+                try { Console.Error.WriteLine("重置密码需要以管理员身份运行。"); } catch { }
+                return 1;
+            }
             string newPwd = (i + 1 < args.Length) ? args[i + 1] : "";
             if (newPwd.Length < 4)
             {

@@ -202,7 +202,13 @@ namespace KidsPCGuard
         // 通过一个临时 bat 脚本延迟删除（程序运行时无法删除自身）
         private static void ShowResultAndSelfDelete(string report, string installDir)
         {
-            // 1. 生成延迟自删除脚本
+            // 1. 弹出“卸载完成”对话框，让用户看到结果。
+            using (UninstallDoneDialog box = new UninstallDoneDialog(report))
+            {
+                box.ShowDialog();
+            }
+
+            // 2. 对话框关闭后，生成并启动延迟自删除脚本
             string tempBat = Path.Combine(Path.GetTempPath(),
                 "kg_uninstall_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bat");
 
@@ -218,24 +224,19 @@ namespace KidsPCGuard
                        + "exit\r\n";
             try
             {
-                // The batch script is written in the ANSI code page; the chcp line changes the
-                // console code page only after the file has already been read.
-                File.WriteAllText(tempBat, bat, System.Text.Encoding.Default);
+                // cmd reads a batch file line by line in the console code page, and the chcp line
+                // switches it to UTF-8 for every later line, so the script is written in UTF-8
+                // (no BOM) and a non-ASCII install path reaches rmdir intact.
+                File.WriteAllText(tempBat, bat, new System.Text.UTF8Encoding(false));
                 ProcessStartInfo si = new ProcessStartInfo("cmd.exe", "/c start \"\" /min \"" + tempBat + "\"");
                 si.UseShellExecute = true;
                 si.WindowStyle = ProcessWindowStyle.Hidden;
-                // The script starts before the done dialog opens; its sleeps give the user a few
-                // seconds to close the dialog, and taskkill ends this process if it is still
-                // running before rmdir runs.
+                // The script starts after the done dialog is closed; its sleeps give this process
+                // a few seconds to exit, and taskkill ends it if it is still running before rmdir
+                // runs.
                 Process.Start(si);
             }
             catch (Exception ex) { Log.Warn("自删除脚本启动失败: " + ex.Message); }
-
-            // 2. 弹出“卸载完成”对话框，让用户看到结果。
-            using (UninstallDoneDialog box = new UninstallDoneDialog(report))
-            {
-                box.ShowDialog();
-            }
 
             // 3) 对话框关闭后退出本进程（安装目录将被 bat 删除）
             try { Application.Exit(); } catch { }

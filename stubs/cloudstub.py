@@ -14,8 +14,9 @@ Device side (called by the program; CloudSyncUrl = http://127.0.0.1:PORT):
   GET  /files/<name>                that file
 Parent side (what the phone app would do):
   POST /parent/confirm?code=C       confirm a pairing code
-  POST /parent/command?device=D&action=A[&payload=P][&bad=1]
-                                    queue addtime / release / lock / schedule (bad=1 signs it wrongly)
+  POST /parent/command?device=D&action=A[&payload=P][&bad=1][&at=T]
+                                    queue addtime / release / lock / schedule (bad=1 signs it wrongly;
+                                    at=T issues it at Unix time T, as a server clock that runs ahead)
   GET  /parent/report?device=D      the last report of that device
   GET  /parent/devices              paired devices
   POST /parent/release?version=V&file=PATH
@@ -115,7 +116,7 @@ class Handler(BaseHTTPRequestHandler):
                 if q.get("device") not in TOKENS:
                     return self.reply(404, {"Error": "device not paired"})
                 c = {"Id": uuid.uuid4().hex, "Action": q.get("action", ""), "Payload": q.get("payload", ""),
-                     "IssuedAt": int(time.time()), "Bad": q.get("bad") == "1"}
+                     "IssuedAt": int(q.get("at") or time.time()), "Bad": q.get("bad") == "1"}
                 COMMANDS.setdefault(q["device"], []).append(c)
                 return self.reply(200, {"Ok": True, "Id": c["Id"]})
             if method == "GET" and path == "/parent/report":

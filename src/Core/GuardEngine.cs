@@ -159,7 +159,8 @@ namespace KidsPCGuard.Core
             s.Counting = s.Reason == PauseReason.None;
             s.UsedSeconds = _tracker.TodaySeconds;
             s.LimitMinutes = _time.EffectiveLimitMinutes(now);
-            s.Unlimited = s.LimitMinutes <= 0;
+            // 上限被负的加时扣到 0 时已用完，不是不限时。
+            s.Unlimited = s.LimitMinutes <= 0 && s.Reason != PauseReason.LimitReached;
             s.RemainingSeconds = _tracker.RemainingSeconds(now);
             s.BonusMinutes = _time.BonusMinutesFor(now);
             DayUsage today = _tracker.Today;

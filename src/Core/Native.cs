@@ -170,18 +170,13 @@ namespace KidsPCGuard.Core
             try
             {
                 const byte VK_MENU = 0x12;
-                const byte VK_LWIN = 0x5B;
-                const byte VK_RWIN = 0x5C;
                 const uint KEYEVENTF_KEYUP = 0x0002;
-                // Synthetic key presses count as fresh input for this process, so the later
-                // SetForegroundWindow call is allowed. Every press is paired with its key-up, so
-                // no key is left held down.
+                // A synthetic Alt tap counts as fresh input for this process, so the later
+                // SetForegroundWindow call is allowed. The press is paired with its key-up, so no
+                // key is left held down. The Windows keys are not tapped: a tap opens the Start
+                // menu over the window being raised.
                 keybd_event(VK_MENU, 0, 0, UIntPtr.Zero);
                 keybd_event(VK_MENU, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
-                keybd_event(VK_LWIN, 0, 0, UIntPtr.Zero);
-                keybd_event(VK_LWIN, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
-                keybd_event(VK_RWIN, 0, 0, UIntPtr.Zero);
-                keybd_event(VK_RWIN, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
             }
             catch
             {

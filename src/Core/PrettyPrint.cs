@@ -79,13 +79,10 @@ namespace KidsPCGuard.Core
                     case '}':
                     case ']':
                         // Clamped at zero, so stray closing brackets never make the indent
-                        // negative.
+                        // negative. A closing bracket always starts its own line.
                         indent = Math.Max(0, indent - 1);
-                        if (atLineStart)
-                        {
-                            AppendIndent(sb, indent);
-                            atLineStart = false;
-                        }
+                        AppendIndent(sb, indent);
+                        atLineStart = false;
                         sb.Append(c);
                         break;
                     case ',':

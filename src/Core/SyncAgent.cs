@@ -413,13 +413,15 @@ namespace KidsPCGuard.Core
 
                 int applied = 0;
                 long newest = cfg.CloudLastCommandAt;
+                long now = GuardCommands.ToUnix(DateTime.Now);
                 foreach (CloudCommand c in env.Commands)
                 {
                     if (c == null || string.IsNullOrEmpty(c.Id)) continue;
                     // The newest IssuedAt is advanced even for commands that later fail
                     // validation. The next "since" query therefore moves past them and they are
-                    // not fetched again.
-                    if (c.IssuedAt > newest) newest = c.IssuedAt;
+                    // not fetched again. A timestamp that validation rejects as from the future
+                    // does not move it: commands issued before that time would never be fetched.
+                    if (c.IssuedAt > newest && c.IssuedAt <= now + 60) newest = c.IssuedAt;
                     string why;
                     if (!ValidateCommand(cfg, c, out why))
                     {
@@ -427,12 +429,12 @@ namespace KidsPCGuard.Core
                         continue;
                     }
                     if (IsDone(c.Id)) { Log.Warn("云同步：指令 " + c.Id + " 已执行过，跳过（防重放）"); continue; }
+                    // Every command that passes validation is recorded before it is applied,
+                    // including ones ApplyCommand rejects or whose UI call times out while the
+                    // queued work still runs. A command is then attempted only once.
+                    MarkDone(c.Id); // 只要校验通过就记下，防止因本地处理失败而反复轰炸
                     bool ok = ApplyCommand(c);
                     if (ok) applied++;
-                    // Every command that passes validation is recorded, including ones
-                    // ApplyCommand rejected. A payload that keeps failing is then attempted only
-                    // once.
-                    MarkDone(c.Id); // 只要校验通过就记下，防止因本地处理失败而反复轰炸
                 }
 
                 if (newest != cfg.CloudLastCommandAt)

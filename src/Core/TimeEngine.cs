@@ -275,7 +275,8 @@ namespace KidsPCGuard.Core
             int best = -1;
             foreach (TimeRange tr in dr.Periods)
             {
-                if (tr == null || tr.End <= tr.Start) continue;
+                // 跨午夜的时段也从今天的 Start 开始；Start == End 是全天，不会有"下一个"。
+                if (tr == null || tr.End == tr.Start) continue;
                 if (tr.Start > now && (best < 0 || tr.Start < best)) { best = tr.Start; }
             }
             if (best < 0) { return null; }
@@ -361,8 +362,9 @@ namespace KidsPCGuard.Core
                 return PauseReason.Idle;
             }
 
+            // 当天设了上限、却被负的加时扣到 0：一分钟也不剩，而不是不限时。
             int limit = EffectiveLimitMinutes(when);
-            if (limit > 0 && usedSeconds >= limit * 60)
+            if ((limit > 0 || dr.LimitMinutes > 0) && usedSeconds >= limit * 60)
             {
                 return PauseReason.LimitReached;
             }

@@ -88,6 +88,12 @@ namespace KidsPCGuard.Tests
             Run(e, 110, 110, 0);
             Assert.Equal(PauseReason.LimitReached, e.Tracker.Reason);
             Assert.True(new ConfigStore().Current.Bonus[0].Deleted);
+
+            // a negative bonus that takes the whole limit leaves no time, not unlimited time
+            e.AddBonus(-1, TimeEngine.DateKey(T0), -1, "test");
+            Run(e, 120, 120, 0);
+            Assert.Equal(PauseReason.LimitReached, e.Tracker.Reason);
+            Assert.False(e.Snapshot().Unlimited);
         }
 
         [Fact]

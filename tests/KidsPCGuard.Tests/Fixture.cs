@@ -22,12 +22,16 @@ namespace KidsPCGuard.Tests
             return new ConfigStore();
         }
 
-        /// <summary>Runs KidsPCGuard.exe as the program runs (under Mono off Windows) and returns its exit code.</summary>
-        public static int RunProgram(string args, out string output)
+        /// <summary>
+        /// Runs KidsPCGuard.exe as the program runs (under Mono off Windows) and returns its exit code;
+        /// off Windows, user runs it under that account (runuser, with /tmp as its home).
+        /// </summary>
+        public static int RunProgram(string args, out string output, string user = null)
         {
             string exe = Path.Combine(Paths.AppDir, "KidsPCGuard.exe");
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             ProcessStartInfo psi = new ProcessStartInfo(windows ? exe : "mono", windows ? args : "\"" + exe + "\" " + args);
+            if (user != null) psi = new ProcessStartInfo("runuser", "-u " + user + " -- env HOME=/tmp mono " + psi.Arguments);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.WorkingDirectory = Paths.AppDir;

@@ -137,6 +137,32 @@ namespace KidsPCGuard.Tests
                     Assert.Equal(1, agent.PollCommandsOnce());
                     Assert.Single(store.Current.Bonus);
                     Assert.Equal(15, store.Current.Bonus[0].Minutes);
+
+                    // a command from a server clock an hour ahead is refused, and the one sent after it still comes
+                    long now = GuardCommands.ToUnix(DateTime.Now);
+                    Http("POST", cloud + "/parent/command?device=" + device + "&action=addtime&at=" + (now + 3600) + "&payload=" + payload, null, null, out reply);
+                    Assert.Equal(0, agent.PollCommandsOnce());
+                    Http("POST", cloud + "/parent/command?device=" + device + "&action=addtime&at=" + (now + 10) + "&payload=" + payload, null, null, out reply);
+                    Assert.Equal(1, agent.PollCommandsOnce());
+                    Assert.Equal(2, store.Current.Bonus.Count);
+
+                    // the UI thread is busy past the 3-second wait: the queued bonus still lands, once
+                    using (System.Windows.Forms.Control ui = new System.Windows.Forms.Control())
+                    {
+                        Assert.NotEqual(IntPtr.Zero, ui.Handle);
+                        SyncAgent busy = new SyncAgent(new GuardEngine(store), store, ui, null);
+                        Http("POST", cloud + "/parent/command?device=" + device + "&action=addtime&at=" + (now + 20) + "&payload=" + payload, null, null, out reply);
+                        Thread poll = new Thread(delegate() { busy.PollCommandsOnce(); });
+                        poll.Start();
+                        Thread.Sleep(3500);
+                        poll.Join();
+                        System.Windows.Forms.Application.DoEvents();
+                        poll = new Thread(delegate() { busy.PollCommandsOnce(); });
+                        poll.Start();
+                        while (poll.IsAlive) System.Windows.Forms.Application.DoEvents();
+                        System.Windows.Forms.Application.DoEvents();
+                    }
+                    Assert.Equal(3, store.Current.Bonus.Count);
                 }
                 finally
                 {

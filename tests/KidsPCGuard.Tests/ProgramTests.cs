@@ -20,6 +20,10 @@ namespace KidsPCGuard.Tests
             Assert.Equal(1, Fixture.RunProgram("--verify abcd", out output));
             Assert.Contains("FAIL", output);
             Assert.Equal("生日", new ConfigStore().Hint);
+
+            // a child's own account, not an administrator, may not reset the parent's password
+            if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+                Assert.Equal(1, Fixture.RunProgram("--setpassword kid12345", out output, "nobody"));
         }
 
         [Fact]
