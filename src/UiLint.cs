@@ -56,14 +56,19 @@ namespace KidsPCGuard
                 shell.Show();
                 Application.DoEvents();
 
+                Control content = null;
                 foreach (KeyValuePair<string, PageBase> kv in shell.AllPages)
                 {
                     // Each page is shown before it is walked, so only the active page's controls
-                    // carry real sizes at the time they are measured.
+                    // carry real sizes at the time they are measured. Only the pages' container is
+                    // walked per page; the shared navigation is walked once below.
                     shell.ShowPage(kv.Key);
                     Application.DoEvents();
-                    Walk(shell, kv.Value.Title, problems, ref visited);
+                    content = kv.Value.Parent;
+                    Walk(content, kv.Value.Title, problems, ref visited);
                 }
+                foreach (Control c in shell.Controls)
+                    if (c != content) Check(c, "导航", problems, 0, ref visited);
                 // The first-run dialogs run after the page loop and inside the same try, so a
                 // throw from the shell skips them and leaves a single construction-error entry.
                 CheckFirstRunDialogs(problems, ref visited);
@@ -238,14 +243,15 @@ namespace KidsPCGuard
                     new Size(int.MaxValue, int.MaxValue),
                     TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                 int w = sz.Width;
-                if (w <= l.Width + 2)
+                // 有显式换行的文字不能只看单行宽度，要往下数行数。
+                if (w <= l.Width + 2 && l.Text.IndexOf('\n') < 0)
                     return;
 
                 // 单行放不下时文字会换行，只要换行后的高度够就不算被裁。
                 Size one = TextRenderer.MeasureText("中", l.Font,
                     new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
                 int lineH = one.Height;
-                int lines = 1;
+                int lines = 0;
                 string[] raws = l.Text.Replace("\r\n", "\n").Split('\n');
                 int wrapW = Math.Max(1, l.Width);
                 foreach (string raw in raws)
@@ -254,9 +260,9 @@ namespace KidsPCGuard
                         new Size(int.MaxValue, int.MaxValue),
                         TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                     int tw = rs.Width;
-                    // Each source line adds its own wrap count. Example: a 250px line in a 100px
-                    // label gives ceil(2.5) = 3, which adds 2 extra lines.
-                    lines += Math.Max(1, (int)Math.Ceiling(tw / (double)wrapW)) - 1;
+                    // Each source line adds its own wrap count, at least one line. Example: a
+                    // 250px line in a 100px label gives ceil(2.5) = 3 lines.
+                    lines += Math.Max(1, (int)Math.Ceiling(tw / (double)wrapW));
                 }
                 // The 4px covers vertical slack; for example, 3 lines at 17px each need 55px.
                 int needH = lines * lineH + 4;

@@ -88,7 +88,8 @@ namespace KidsPCGuard.UI {
                         g.FillRectangle(lg, bar);
                     }
                 } else {
-                    g.FillRectangle(new SolidBrush(ColorTranslator.FromHtml("#E7EBF1")), new Rectangle(x, plot.Bottom - 3, (int)barW, 3));
+                    using (SolidBrush empty = new SolidBrush(ColorTranslator.FromHtml("#E7EBF1")))
+                        g.FillRectangle(empty, new Rectangle(x, plot.Bottom - 3, (int)barW, 3));
                 }
                 if (limit > 0) {
                     int ly = plot.Bottom - (int)(plot.Height * (limit / maxMinutes));
@@ -109,10 +110,11 @@ namespace KidsPCGuard.UI {
                     string[] zh = new string[] { "日", "一", "二", "三", "四", "五", "六" };
                     tag = zh[(int)day.DayOfWeek] + "\n" + day.Day.ToString();
                 }
-                using (StringFormat sf = new StringFormat(StringFormatFlags.LineLimit)) {
+                using (StringFormat sf = new StringFormat(StringFormatFlags.LineLimit))
+                using (SolidBrush tagBrush = new SolidBrush(Theme.TextFaint)) {
                     sf.Alignment = StringAlignment.Center;
                     sf.LineAlignment = StringAlignment.Near;
-                    g.DrawString(tag, Theme.Tiny, new SolidBrush(Theme.TextFaint), new RectangleF(plot.Left + (float)slot * i, plot.Bottom + 4, (float)slot, 26), sf);
+                    g.DrawString(tag, Theme.Tiny, tagBrush, new RectangleF(plot.Left + (float)slot * i, plot.Bottom + 4, (float)slot, 26), sf);
                 }
                 if (_hover == i) {
                     // The 104 px tooltip is centred on the bar and kept at least 2 px below the
@@ -145,12 +147,12 @@ namespace KidsPCGuard.UI {
             return "#" + r.ToString("X2") + g.ToString("X2") + b.ToString("X2");
         }
         protected override void OnMouseMove(MouseEventArgs e) {
-            int left = 44;
+            // Same left margin and slot width as OnPaint; positions left of the plot or past the
+            // last slot give -1.
+            int left = 46;
             int plotW = Math.Max(10, Width - left - 12);
-            // The slot is integer pixels here and the index is a floor division; positions left of
-            // the plot or past the last slot give -1.
-            int slot = (int)(plotW / (double)Math.Max(1, _days.Count));
-            int idx = (e.X - left) / Math.Max(1, slot);
+            double slot = plotW / (double)Math.Max(1, _days.Count);
+            int idx = (int)Math.Floor((e.X - left) / slot);
             if (idx < 0 || idx >= _days.Count) idx = -1;
             // Repaint only when the hovered day changes, not on every mouse move.
             if (idx != _hover) {
@@ -354,7 +356,8 @@ namespace KidsPCGuard.UI {
             }
             if (Removable) {
                 Rectangle xr = new Rectangle(Width - 20, 0, 16, Height);
-                TextRenderer.DrawText(g, "✕", new Font("Segoe UI Symbol", 7.5f), xr, _hover ? Theme.Danger : Theme.TextFaint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (Font glyph = new Font("Segoe UI Symbol", 7.5f))
+                    TextRenderer.DrawText(g, "✕", glyph, xr, _hover ? Theme.Danger : Theme.TextFaint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
         /// <summary>
@@ -477,7 +480,8 @@ namespace KidsPCGuard.UI {
         }
         private void AddCurrent() {
             string raw = _input.Inner.Text;
-            // Empty input is ignored; whitespace-only input continues to the branches below.
+            // Empty input is ignored; whitespace-only input continues to the branches below,
+            // where the normalizer rejects it or trimming leaves nothing to add.
             if (string.IsNullOrEmpty(raw)) return;
             if (_normalizer != null) {
                 string norm = _normalizer(raw);
@@ -504,6 +508,7 @@ namespace KidsPCGuard.UI {
                 // Without a normalizer only trimming is applied, and duplicates are dropped
                 // silently.
                 raw = raw.Trim();
+                if (raw.Length == 0) { _input.Inner.Clear(); return; }
                 if (!AllowDuplicates) {
                     foreach (string x in _items) {
                         if (string.Equals(x, raw, StringComparison.OrdinalIgnoreCase)) { _input.Inner.Clear(); return; }
@@ -521,7 +526,8 @@ namespace KidsPCGuard.UI {
         /// </summary>
         private void Rebuild() {
             _flow.SuspendLayout();
-            _flow.Controls.Clear();
+            // Disposing a chip also takes it out of the flow, so old chips free their handles.
+            while (_flow.Controls.Count > 0) _flow.Controls[0].Dispose();
             foreach (string item in _items) {
                 Chip c = new Chip();
                 c.ChipText = item;

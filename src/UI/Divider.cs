@@ -8,7 +8,7 @@ namespace KidsPCGuard.UI
     {
         private readonly bool _vertical;
         public Divider() { Height = 1; BackColor = Theme.Border; }
-        public Divider(bool vertical) { _vertical = vertical; Width = 1; BackColor = Theme.Border; }
+        public Divider(bool vertical) { _vertical = vertical; if (vertical) Width = 1; else Height = 1; BackColor = Theme.Border; }
         /// <summary>
         /// The control paints only a solid fill of BackColor. The line's thickness therefore comes
         /// entirely from the Height or Width set in the constructors.

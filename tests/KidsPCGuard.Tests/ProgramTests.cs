@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using KidsPCGuard.Core;
 using Microsoft.Win32;
 using Xunit;
@@ -59,6 +62,13 @@ namespace KidsPCGuard.Tests
             string text = File.ReadAllText(report);
             Assert.True(rc == 0, text);
             Assert.Contains("LAYOUT OK", text);
+
+            // a fixed label one line high, holding two short lines, is clipped
+            Label two = new Label { AutoSize = false, Font = KidsPCGuard.UI.Theme.Body, Text = "第一行\n第二行" };
+            two.SetBounds(0, 0, 300, TextRenderer.MeasureText("中", two.Font, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Height + 4);
+            List<string> problems = new List<string>();
+            typeof(UiLint).GetMethod("Inspect", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { two, "test", problems });
+            Assert.Single(problems);
         }
 
         [Fact]

@@ -264,15 +264,15 @@ namespace KidsPCGuard.UI.Pages
                 "steam", "steamwebhelper", "lol", "crossfire", "dnf", "wegame",
                 "qqgame", "battle.net", "minecraft", "javaw", "genshin", "honorofkings"
             };
-            // Names are compared with an exact, case-sensitive match; names in the list are
-            // already lower case when they were typed in, so each preset is added at most once.
-            // Example: with "steam" and "lol" already listed, ten names are added.
+            // Names are compared without case, because a name taken from the process picker keeps
+            // its own spelling, so each preset is added at most once.
+            // Example: with "Steam" and "lol" already listed, ten names are added.
             List<string> existing = new List<string>(_black.Items);
             int added = 0;
             foreach (string g in games)
             {
                 bool exists = false;
-                foreach (string e in existing) if (e == g) { exists = true; break; }
+                foreach (string e in existing) if (string.Equals(e, g, StringComparison.OrdinalIgnoreCase)) { exists = true; break; }
                 if (!exists) { existing.Add(g); added++; }
             }
             // When nothing is new, the list and the config stay as they are and no save is made.

@@ -167,10 +167,13 @@ namespace KidsPCGuard.UI.Pages
                 // Row panels have no Tag, so this stretches the MakeRow panels; the buttons and
                 // labels placed directly on the card are left unchanged.
                 if (c is Panel && c.Tag == null) c.Width = stateW - 44;
-                Label l = c as Label;
-                // Only the value labels from MakeRow carry a Tag, and only those match here; they
-                // are never narrower than 60 pixels.
-                if (l != null && l.Tag != null) l.Width = Math.Max(60, stateW - 130);
+                // Only the value labels from MakeRow carry a Tag; they sit inside the row panels
+                // and are never narrower than 60 pixels.
+                foreach (Control v in c.Controls)
+                {
+                    Label l = v as Label;
+                    if (l != null && l.Tag != null) l.Width = Math.Max(60, stateW - 130);
+                }
             }
             _chartCard.SetBounds(0, 384, w, 246);
             _chart.SetBounds(14, 44, w - 28, 186);

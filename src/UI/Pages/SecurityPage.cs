@@ -686,13 +686,13 @@ namespace KidsPCGuard.UI.Pages
         private void ApplyWatchdog()
         {
             bool want = _watchdog.Value;
-            // Turning the watchdog off requires confirmation. If that is declined, this returns
-            // before Load, so the switch stays off on screen until the next refresh even though
-            // the task remains.
+            // Turning the watchdog off requires confirmation. If that is declined, Load puts the
+            // switch back to the saved setting, since the task remains.
             if (!want)
             {
                 if (!Msg.Confirm(this, "关闭守护进程", "关闭后，孩子强制结束主程序就能让管控停止。确定吗？"))
                 {
+                    Load();
                     return;
                 }
                 AutoStart.RemoveWatchdogTask();
@@ -704,10 +704,11 @@ namespace KidsPCGuard.UI.Pages
                 if (!ok)
                 {
                     Msg.Warn(this, "创建失败", "需要管理员权限才能创建计划任务。\n请重新以管理员身份运行本程序。");
-                    // A failed task creation flips the switch back off. This set is not wrapped in
-                    // _loading, so it raises ValueChanged again and runs the removal branch with
-                    // its confirm prompt.
-                    _watchdog.Value = false;
+                    // A failed task creation flips the switch back off. _loading keeps this set
+                    // from running the removal branch and its confirm prompt.
+                    _loading = true;
+                    try { _watchdog.Value = false; }
+                    finally { _loading = false; }
                 }
                 else
                 {

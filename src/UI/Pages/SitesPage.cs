@@ -327,8 +327,9 @@ namespace KidsPCGuard.UI.Pages
             }
             else if (c.HostsBlockEnabled)
             {
-                _status.Text = "✔ 拦截已生效：" + c.BlockedSites.Count + " 个网站 / " + cur + " 条规则";
-                _status.ForeColor = Theme.Success;
+                // hosts 里一条规则也没有（写入失败或刚还原过）时不能说已生效。
+                _status.Text = (cur > 0 ? "✔ 拦截已生效：" : "⚠ 拦截未生效：") + c.BlockedSites.Count + " 个网站 / " + cur + " 条规则";
+                _status.ForeColor = cur > 0 ? Theme.Success : Theme.Warn;
                 _detail.Text = "hosts 文件路径：" + Paths.HostsFile + (want != cur ? "（部分规则待写入）" : "");
             }
             else
@@ -427,14 +428,17 @@ namespace KidsPCGuard.UI.Pages
             this.StartPosition = FormStartPosition.CenterParent;
             this.BackColor = Theme.Surface;
             this.ClientSize = new Size(760, 560);
-            this.Font = new Font("Consolas", 9.5f);
+            // 等宽字体只建一份，窗口释放时一起释放。
+            Font mono = new Font("Consolas", 9.5f);
+            this.Disposed += delegate { mono.Dispose(); };
+            this.Font = mono;
             this.Text = "hosts 文件内容（只读）";
 
             var box = new TextBox
             {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                 Dock = DockStyle.Fill, BackColor = Theme.SurfaceAlt, BorderStyle = BorderStyle.None,
-                Text = content, Font = new Font("Consolas", 9.5f),
+                Text = content, Font = mono,
             };
             this.Controls.Add(box);
             var bar = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Surface };

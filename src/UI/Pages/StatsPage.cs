@@ -20,6 +20,8 @@ namespace KidsPCGuard.UI.Pages
         private Label _sumSessions = new Label();
         private Label _sumTop = new Label();
         private Label _sumOver = new Label();
+        // 「用得最多」的程序名比数字字体小一号；只建一次，每次 Load 共用。
+        private static readonly Font TopFont = new Font(Theme.Family, 12f, FontStyle.Bold);
         private UsageBarChart _chart = new UsageBarChart();
         private RankBarChart _rank = new RankBarChart();
         private ListView _table = new ListView();
@@ -217,9 +219,9 @@ namespace KidsPCGuard.UI.Pages
             // supplies the "most used" summary, and an empty list shows a dash.
             List<KeyValuePair<string, int>> rank = _engine.Stats.AppTotals(from, to, 10);
             _sumTop.Text = rank.Count > 0 ? AppNames.Friendly(rank[0].Key) : "—";
-            // A new Font is created on every Load, replacing the one set by MakeSum, because an
-            // app name needs a smaller size than the numeral font.
-            _sumTop.Font = new Font(Theme.Family, 12f, FontStyle.Bold);
+            // The font set by MakeSum is replaced, because an app name needs a smaller size than
+            // the numeral font.
+            _sumTop.Font = TopFont;
             _rank.SetData(rank);
 
             _table.Items.Clear();
