@@ -278,7 +278,7 @@ namespace KidsPCGuard
                 AppConfig c = store.Current;
                 int port = c.LocalApiPort;
                 int boardPort = c.LanBoardPort;
-                if (boardPort < 1024 || boardPort > 65535) boardPort = 29518;
+                if (boardPort < 1024 || boardPort > 65535) boardPort = LanBoardServer.DefaultPort;
                 if (boardPort == port)
                 {
                     Log.Error("局域网看板未启动：端口 " + boardPort + " 与本机管理 API 相同，请把 LanBoardPort 改成别的值", null);

@@ -326,7 +326,7 @@ namespace KidsPCGuard.Core
             {
                 // 先把今天的最新聚合统计入队（同日覆盖）
                 CloudReport report = CloudReportBuilder.Build(cfg, DeviceIdentity.Get(),
-                    UpdateService.CurrentVersion, _engine.Stats.Recent(7), DateTime.Now);
+                    UpdateService.CurrentVersion, _engine.Stats.Recent(CloudReportBuilder.MaxDays), DateTime.Now);
                 Enqueue(report);
 
                 List<QueuedUpload> q = LoadQueue();

@@ -154,7 +154,7 @@ namespace KidsPCGuard.Core
         /// Must match the count used when the hash was made. Changing it without rehashing makes
         /// Verify fail.
         /// </summary>
-        public int PasswordIterations = 120000;
+        public int PasswordIterations = Password.DefaultIterations;
         public string PasswordHint = "";
         public long PasswordChangedAt;
         public int MaxPasswordFailuresBeforeFreeze = 3;
@@ -187,9 +187,9 @@ namespace KidsPCGuard.Core
         public bool SoundNotify = true;
         public bool StrictMode;
         public bool LocalApiEnabled = true;
-        public int LocalApiPort = 29517;
+        public int LocalApiPort = LocalApiServer.DefaultPort;
         public const string DefaultCloudSyncUrl = "https://cloud.example/kgc";
-        public string CloudSyncUrl = "https://cloud.example/kgc";
+        public string CloudSyncUrl = DefaultCloudSyncUrl;
         public string CloudDeviceToken = "";
         public string CloudPairedOpenId = "";
         public bool CloudAllowRemoteControl = true;
@@ -197,9 +197,9 @@ namespace KidsPCGuard.Core
         public long CloudPairedAt;
         public long CloudLastSyncAt;
         public long CloudLastCommandAt;
-        public int CloudSyncIntervalMinutes = 60;
+        public int CloudSyncIntervalMinutes = SyncAgent.DefaultIntervalMinutes;
         public bool LanBoardEnabled;
-        public int LanBoardPort = 29518;
+        public int LanBoardPort = LanBoardServer.DefaultPort;
         public int LanBoardOpenFrom = -1;
         public int LanBoardOpenTo = -1;
         public string UpdateManifestUrl = "";
