@@ -100,8 +100,8 @@ namespace KidsPCGuard
         private static int VerifyFromArgs(string[] args, int i)
         {
             string pwd = (i + 1 < args.Length) ? args[i + 1] : "";
-            int _r;
-            bool ok = ConfigStore.Instance.VerifyPassword(pwd, out _r);
+            int freezeSeconds;
+            bool ok = ConfigStore.Instance.VerifyPassword(pwd, out freezeSeconds);
             try { Console.Out.WriteLine(ok ? "OK" : "FAIL"); } catch { }
             return ok ? 0 : 1;
         }

@@ -293,9 +293,9 @@ namespace KidsPCGuard.Core
             s.Machine = Environment.MachineName;
             s.ServerTime = DateTime.Now.ToString("HH:mm:ss");
             // Today at midnight, used only for the date and weekday text.
-            DateTime now = DateTime.Today;
-            s.Date = now.ToString("yyyy-MM-dd");
-            s.WeekDay = BoardSnapshot.WeekName((int)now.DayOfWeek);
+            DateTime today = DateTime.Today;
+            s.Date = today.ToString("yyyy-MM-dd");
+            s.WeekDay = BoardSnapshot.WeekName((int)today.DayOfWeek);
 
             s.Counting = g.Counting;
             s.ReasonText = g.ReasonText == null ? "" : g.ReasonText;

@@ -192,12 +192,12 @@ namespace KidsPCGuard.Core
 
             // 剥掉常见子域
             string d = domain;
-            string[] kids = { "www.", "m.", "mobile.", "video.", "api.", "cdn." };
+            string[] subdomains = { "www.", "m.", "mobile.", "video.", "api.", "cdn." };
             bool stripped = true;
             while (stripped)
             {
                 stripped = false;
-                foreach (string k in kids)
+                foreach (string k in subdomains)
                 {
                     if (d.StartsWith(k, StringComparison.Ordinal) && d.Length > k.Length)
                     {

@@ -177,21 +177,21 @@ namespace KidsPCGuard.Core
                 {
                     if (tr == null || !tr.Contains(nowMin)) continue;
                     int end = tr.End;
-                    int lefta;
+                    int left;
                     if (end == tr.Start)
                     {
-                        lefta = 1440 - nowMin;                           // 整天禁用
+                        left = 1440 - nowMin;                            // 整天禁用
                     }
                     else if (end > nowMin)
                     {
-                        lefta = end - nowMin;                            // 今天自己的禁用段尚未结束
+                        left = end - nowMin;                             // 今天自己的禁用段尚未结束
                     }
                     else
                     {
-                        lefta = 1440 - nowMin + end;                     // 跨午夜：剩余 = 午夜前余量 + 明天 0 点到 end
-                        if (lefta < 0) { lefta = 0; }
+                        left = 1440 - nowMin + end;                      // 跨午夜：剩余 = 午夜前余量 + 明天 0 点到 end
+                        if (left < 0) { left = 0; }
                     }
-                    if (best < 0 || lefta < best) { best = lefta; }
+                    if (best < 0 || left < best) { best = left; }
                 }
             }
 
