@@ -108,7 +108,6 @@ namespace KidsPCGuard
         private static void KillSelfAndSiblings()
         {
             int selfPid = Process.GetCurrentProcess().Id;
-            string selfIdStr = selfPid.ToString();
 
             string[] names = new string[] { "KidsPCGuard", "GuardWatchdog" };
 
@@ -126,7 +125,7 @@ namespace KidsPCGuard
                     {
                         // Comparing by PID skips only the current process; every other instance
                         // with the same name is killed.
-                        if (p.Id.ToString() == selfIdStr) continue;
+                        if (p.Id == selfPid) continue;
                         p.Kill();
                         Log.Info("卸载时结束进程 " + name + " pid=" + p.Id);
                     }
@@ -157,7 +156,7 @@ namespace KidsPCGuard
                 string csv = new StatsStore().ExportCsv(from, to);
 
                 // 带 BOM 的 UTF-8，Excel 双击能正常显示中文
-                System.IO.File.WriteAllText(file, csv, new System.Text.UTF8Encoding(true));
+                File.WriteAllText(file, csv, new UTF8Encoding(true));
                 return file;
             }
             catch (Exception ex)
@@ -227,7 +226,7 @@ namespace KidsPCGuard
                 // cmd reads a batch file line by line in the console code page, and the chcp line
                 // switches it to UTF-8 for every later line, so the script is written in UTF-8
                 // (no BOM) and a non-ASCII install path reaches rmdir intact.
-                File.WriteAllText(tempBat, bat, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(tempBat, bat, new UTF8Encoding(false));
                 ProcessStartInfo si = new ProcessStartInfo("cmd.exe", "/c start \"\" /min \"" + tempBat + "\"");
                 si.UseShellExecute = true;
                 si.WindowStyle = ProcessWindowStyle.Hidden;

@@ -75,7 +75,7 @@ namespace KidsPCGuard.Core
                     // The file name comes from the current local date, so a message written after
                     // midnight starts the next day's file.
                     string file = Path.Combine(_dir, "guard-" + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log");
-                    string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} [{1}] [{2}] {3}{4}", DateTime.Now, level, SafeThread(), level == "ERROR" ? "" : "", msg);
+                    string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} [{1}] [{2}] {3}", DateTime.Now, level, SafeThread(), msg);
                     // UTF8Encoding(false) writes no byte-order mark. Without it, each append could
                     // add a BOM in the middle of the file.
                     File.AppendAllText(file, line + Environment.NewLine, new UTF8Encoding(false));

@@ -122,8 +122,8 @@ namespace KidsPCGuard.Core
 
                 // Every task is checked on a 5-second tick. Stop only clears the flag, so the
                 // thread can take up to one tick to exit.
-                int waitMs = 5000; // 细粒度等待，使 Stop() 能快速生效（5 秒）
-                try { Thread.Sleep(waitMs); }
+                // 细粒度等待，使 Stop() 能快速生效（5 秒）
+                try { Thread.Sleep(5000); }
                 catch { /* 线程被中断时忽略 */ }
             }
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using KidsPCGuard.Core;
 
 namespace KidsPCGuard.Core
 {

@@ -370,7 +370,7 @@ function act(path, body, okText){
   });
 }
 
-// ---------- 云同步（v1.3） ----------
+// ---------- 云同步 ----------
 function fmtTime(sec){
   if(!sec) return '从未';
   try { return new Date(sec * 1000).toLocaleString(); } catch(e) { return '--'; }
