@@ -428,9 +428,9 @@ namespace KidsPCGuard.UI {
             _input = new InputBox();
             _input.SetBounds(0, 0, 0, 38);
             // Enter adds the entry. SuppressKeyPress keeps the key from reaching the text box.
-            _input.Inner.KeyDown += delegate(object s, KeyEventArgs n) {
-                if (n.KeyCode == Keys.Return) {
-                    n.SuppressKeyPress = true;
+            _input.Inner.KeyDown += delegate(object s, KeyEventArgs e) {
+                if (e.KeyCode == Keys.Return) {
+                    e.SuppressKeyPress = true;
                     AddCurrent();
                 }
             };
@@ -452,9 +452,9 @@ namespace KidsPCGuard.UI {
             Controls.Add(_hint);
             // Every resize re-runs the layout so the button stays right-aligned and the hint stays
             // under the chips.
-            Resize += delegate { Layout2(); };
+            Resize += delegate { LayoutParts(); };
         }
-        private void Layout2() {
+        private void LayoutParts() {
             // Layout assumes at least 120 px of width.
             int w = Math.Max(120, Width);
             _add.Location = new Point(w - 74, 0);
@@ -543,10 +543,10 @@ namespace KidsPCGuard.UI {
                 _flow.Controls.Add(c);
             }
             _flow.ResumeLayout();
-            // Chips are positioned first, because that sets the flow height that Layout2 uses to
-            // place the hint.
+            // Chips are positioned first, because that sets the flow height that LayoutParts uses
+            // to place the hint.
             _flow.LayoutChips(Math.Max(120, Width));
-            Layout2();
+            LayoutParts();
             Invalidate();
         }
     }

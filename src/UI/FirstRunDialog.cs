@@ -19,7 +19,7 @@ namespace KidsPCGuard.UI
         private FlatButton _next;
 
         // 第 0 步产出：密码
-        private string _passwords;
+        private string _password;
         private string _hintText;
 
         public FirstRunDialog() : this(0) { }
@@ -137,7 +137,7 @@ namespace KidsPCGuard.UI
             if (p1.Length < 4) { _passError.Text = "密码至少 4 位。"; return; }
             if (p1 != p2) { _passError.Text = "两次输入的密码不一致。"; return; }
             _passError.Text = "";
-            _passwords = p1;
+            _password = p1;
             // The hint is trimmed; an empty hint is passed on as-is.
             _hintText = _hint.Inner.Text.Trim();
 
@@ -250,7 +250,7 @@ namespace KidsPCGuard.UI
         {
             ConfigStore store = ConfigStore.Instance;
             // The password is saved outside Mutate, ahead of the schedule changes.
-            store.SetPassword(_passwords, _hintText);
+            store.SetPassword(_password, _hintText);
             store.Mutate(delegate(AppConfig c)
             {
                 for (int i = 0; i < 7; i++)

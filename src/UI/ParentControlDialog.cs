@@ -78,7 +78,7 @@ namespace KidsPCGuard.UI
             d1.SetBounds(20, 42, 380, 42);
             card.Controls.Add(d1);
 
-            // Release and revert share the same bounds; Refresh2 shows exactly one of them
+            // Release and revert share the same bounds; RefreshStatus shows exactly one of them
             // depending on whether today is already released.
             _releaseBtn = MakeBtn("取消今天的限制", 332, 30, 78, 34);
             _releaseBtn.Click += delegate { DoRelease(); };
@@ -96,7 +96,7 @@ namespace KidsPCGuard.UI
                 // straight away.
                 _engine.Time.RevokeRelease(_today);
                 _engine.OnConfigChanged();
-                Refresh2();
+                RefreshStatus();
             };
             card.Controls.Add(_revertBtn);
             // The description lies below the buttons that share its row, so the whole button takes the click.
@@ -130,7 +130,7 @@ namespace KidsPCGuard.UI
                     if (d.ShowDialog(this) != DialogResult.OK) return;
                 }
                 _engine.OnConfigChanged();
-                Refresh2();
+                RefreshStatus();
             };
             card2.Controls.Add(addBtn);
 
@@ -178,7 +178,7 @@ namespace KidsPCGuard.UI
             Controls.Add(close);
 
             // Initial fill of the status text and the release/revert visibility.
-            Refresh2();
+            RefreshStatus();
         }
 
         private FlatButton MakeBtn(string text, int x, int y, int w, int h)
@@ -209,7 +209,7 @@ namespace KidsPCGuard.UI
         /// <summary>
         /// Rebuilds the status text from a fresh snapshot and swaps the release and revert buttons.
         /// </summary>
-        private void Refresh2()
+        private void RefreshStatus()
         {
             GuardStatus s = _engine.Snapshot();
             AppConfig cfg = _engine.Store.Current;
@@ -218,19 +218,19 @@ namespace KidsPCGuard.UI
             string released = cfg.ReleasedDates != null
                               && cfg.ReleasedDates.Contains(s.Now.ToString("yyyy-MM-dd"))
                               ? "是（今天已开绿灯）" : "否";
-            _status.Text = "今天：" + s.Now.ToString("M 月 d 日") + "　" + _weekName(s.Now.DayOfWeek)
+            _status.Text = "今天：" + s.Now.ToString("M 月 d 日") + "　" + WeekName(s.Now.DayOfWeek)
                 + Environment.NewLine + "当前状态：" + s.ReasonText
                 + Environment.NewLine + "今日已用：" + TimeEngine.HumanDuration(s.UsedSeconds)
                 + (s.Unlimited ? "（不限时）" : " / " + s.LimitMinutes + " 分钟")
                 + "　今日已解除限制：" + released;
             // Derived from the display text, so the "是" prefix must stay in sync with the string
             // above.
-            bool released2 = released.StartsWith("是");
-            _releaseBtn.Visible = !released2;
-            _revertBtn.Visible = released2;
+            bool isReleased = released.StartsWith("是");
+            _releaseBtn.Visible = !isReleased;
+            _revertBtn.Visible = isReleased;
         }
 
-        private static string _weekName(DayOfWeek d)
+        private static string WeekName(DayOfWeek d)
         {
             // Indexed by the DayOfWeek value, which runs Sunday = 0 to Saturday = 6, so Sunday
             // must come first.

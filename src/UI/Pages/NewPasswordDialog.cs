@@ -55,7 +55,7 @@ namespace KidsPCGuard.UI.Pages
 
             var ok = new FlatButton { Text = "确定" };
             ok.SetBounds(282, 248, 92, 36);
-            ok.Click += delegate { Accept2(); };
+            ok.Click += delegate { Accept(); };
             Controls.Add(ok);
 
             var cancel = new FlatButton
@@ -81,7 +81,7 @@ namespace KidsPCGuard.UI.Pages
             _msg.ForeColor = score >= 4 ? Theme.Success : score >= 2 ? Theme.Warn : Theme.TextMuted;
         }
 
-        private void Accept2()
+        private void Accept()
         {
             // Length is counted in UTF-16 chars of the untrimmed text, so spaces count toward the
             // 4-character minimum.

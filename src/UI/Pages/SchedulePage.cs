@@ -366,7 +366,7 @@ namespace KidsPCGuard.UI.Pages
             int y = 0;
             // Each day row is 150 high with a 12 px gap. Seven rows take 7 * 162 = 1134 px before
             // the first card.
-            foreach (var r in _rows) { r.SetBounds(0, y, cw, 150); r.Resize2(cw); y += 150 + 12; }
+            foreach (var r in _rows) { r.SetBounds(0, y, cw, 150); r.LayoutRow(cw); y += 150 + 12; }
             var cards = new[] { _cardGlobal, _cardAction, _cardWarn, _cardBonus };
             // These heights must stay in step with the heights the cards get in Build. Cards are
             // stacked with a 16 px gap, and the running y becomes the day list's total height.
@@ -504,7 +504,7 @@ namespace KidsPCGuard.UI.Pages
                 RebuildChips(); RebuildForbiddenChips(); UpdateSummary();
             }
 
-            public void Resize2(int width)
+            public void LayoutRow(int width)
             {
                 // Narrower than 320 px, the row keeps its previous layout.
                 if (width < 320) return;
@@ -576,7 +576,7 @@ namespace KidsPCGuard.UI.Pages
                 }
                 _chips.ResumeLayout();
                 // Lays the row out again so the new chips are placed within the current width.
-                Resize2(Width);
+                LayoutRow(Width);
             }
 
             private void RebuildForbiddenChips()
@@ -596,7 +596,7 @@ namespace KidsPCGuard.UI.Pages
                     }
                 }
                 _forbiddenChips.ResumeLayout();
-                Resize2(Width);
+                LayoutRow(Width);
             }
 
             private static Label Placeholder(string text) { return new Label { Text = text, Font = Theme.Tiny, ForeColor = Theme.TextFaint, BackColor = Color.Transparent, AutoSize = false, Height = 28, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Tag = "fill" }; }
