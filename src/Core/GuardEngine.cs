@@ -14,7 +14,7 @@ namespace KidsPCGuard.Core
     {
         private const int TickMs = 1000;
         private const int HostsCheckSeconds = 60;
-        private const int KeepUsageDays = 180;
+        public const int KeepUsageDays = 180;
 
         private readonly ConfigStore _store;
         private readonly TimeEngine _time;

@@ -263,7 +263,7 @@ namespace KidsPCGuard.UI.Pages
             AppConfig cfg = _engine.Store.Current;
             // A port outside 1024–65535 falls back to 29517. RefreshView applies the same rule, so
             // the status card shows this same address.
-            int port = cfg.LocalApiPort >= 1024 && cfg.LocalApiPort <= 65535 ? cfg.LocalApiPort : 29517;
+            int port = cfg.LocalApiPort >= 1024 && cfg.LocalApiPort <= 65535 ? cfg.LocalApiPort : LocalApiServer.DefaultPort;
             string url = "http://127.0.0.1:" + port + "/console";
             if (!cfg.LocalApiEnabled)
             {
@@ -303,8 +303,8 @@ namespace KidsPCGuard.UI.Pages
         {
             GuardStatus s = _engine.Snapshot();
             AppConfig cfg = _engine.Store.Current;
-            int webPort = cfg.LocalApiPort >= 1024 && cfg.LocalApiPort <= 65535 ? cfg.LocalApiPort : 29517;
-            int boardPort = cfg.LanBoardPort >= 1024 && cfg.LanBoardPort <= 65535 ? cfg.LanBoardPort : 29518;
+            int webPort = cfg.LocalApiPort >= 1024 && cfg.LocalApiPort <= 65535 ? cfg.LocalApiPort : LocalApiServer.DefaultPort;
+            int boardPort = cfg.LanBoardPort >= 1024 && cfg.LanBoardPort <= 65535 ? cfg.LanBoardPort : LanBoardServer.DefaultPort;
             _status.Text = "● 运行中　" + s.ReasonText;
             // The text always says the program is running. Only the colour shows whether time is
             // currently being counted.
@@ -330,7 +330,7 @@ namespace KidsPCGuard.UI.Pages
                 "数据位置：" + Paths.DataDir + Environment.NewLine +
                 "管理员权限：" + (AutoStart.IsElevated ? "是（拦截与锁屏功能完整）" : "否（部分功能受限）") + Environment.NewLine +
                 "开机自启：" + (AutoStart.IsAutoStartSet() ? "已注册" : "未注册") + "　守护进程：" + (AutoStart.IsWatchdogTaskInstalled() ? "已创建" : "未创建") + Environment.NewLine +
-                "hosts 拦截：" + (s.HostsActive ? "生效中，" + s.HostsEntryCount + " 条规则" : "未生效") + "　历史记录：保留 " + Math.Max(1, 180) + " 天" + Environment.NewLine +
+                "hosts 拦截：" + (s.HostsActive ? "生效中，" + s.HostsEntryCount + " 条规则" : "未生效") + "　历史记录：保留 " + GuardEngine.KeepUsageDays + " 天" + Environment.NewLine +
                 "本机管理端：" + (cfg.LocalApiEnabled ? "已开启（127.0.0.1:" + webPort + "，仅本机可访问）" : "已关闭") + Environment.NewLine +
                 "局域网看板：" + lan + Environment.NewLine +
                 "云同步：" + (cfg.CloudSyncEnabled ? "已开启（" + (string.IsNullOrEmpty(cfg.CloudDeviceToken) ? "未绑定小程序" : "已绑定小程序") + "，待补传 " + SyncAgent.PendingCount(Paths.DataDir) + " 份）" : "已关闭（数据不上云）");

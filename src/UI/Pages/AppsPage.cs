@@ -150,8 +150,8 @@ namespace KidsPCGuard.UI.Pages
             b.Fill = fill; b.TextColor = tc;
             b.Outline = fill == Theme.Surface;
             b.OutlineColor = Theme.BorderStrong;
-            b.HoverFill = fill == Theme.Surface ? Color.FromArgb(0xED, 0xF1, 0xF6) : Theme.AccentDark;
-            b.PressFill = fill == Theme.Surface ? Color.FromArgb(0xE0, 0xE5, 0xEC) : Theme.AccentDark;
+            b.HoverFill = fill == Theme.Surface ? Theme.SurfaceHover : Theme.AccentDark;
+            b.PressFill = fill == Theme.Surface ? Theme.SurfacePress : Theme.AccentDark;
             b.Font = Theme.Body;
             b.Height = 34;
             return b;

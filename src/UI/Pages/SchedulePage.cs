@@ -147,7 +147,7 @@ namespace KidsPCGuard.UI.Pages
             };
             for (int i = 0; i < items.GetLength(0); i++)
             {
-                var b = new FlatButton { Text = items[i, 0], Fill = Theme.Surface, TextColor = Theme.TextMuted, HoverFill = ColorTranslator.FromHtml("#EDF1F6"), PressFill = ColorTranslator.FromHtml("#E0E5EC"), Outline = true, OutlineColor = Theme.BorderStrong };
+                var b = new FlatButton { Text = items[i, 0], Fill = Theme.Surface, TextColor = Theme.TextMuted, HoverFill = Theme.SurfaceHover, PressFill = Theme.SurfacePress, Outline = true, OutlineColor = Theme.BorderStrong };
                 b.SetBounds(x, 0, 0, 32);
                 b.AutoSize = true; b.AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 b.Padding = new Padding(14, 0, 14, 0);
@@ -366,7 +366,7 @@ namespace KidsPCGuard.UI.Pages
             int y = 0;
             // Each day row is 150 high with a 12 px gap. Seven rows take 7 * 162 = 1134 px before
             // the first card.
-            foreach (var r in _rows) { r.SetBounds(0, y, cw, 150); r.LayoutRow(cw); y += 150 + 12; }
+            foreach (var r in _rows) { r.SetBounds(0, y, cw, DayRow.RowHeight); r.LayoutRow(cw); y += DayRow.RowHeight + 12; }
             var cards = new[] { _cardGlobal, _cardAction, _cardWarn, _cardBonus };
             // These heights must stay in step with the heights the cards get in Build. Cards are
             // stacked with a 16 px gap, and the running y becomes the day list's total height.
@@ -492,7 +492,7 @@ namespace KidsPCGuard.UI.Pages
             }
 
             private Label MakeLabel(string text, Font font, Color color) { return new Label { Text = text, Font = font, ForeColor = color, BackColor = Color.Transparent, AutoSize = false }; }
-            private FlatButton MakeOutline(string text, Color textColor, Color outline) { return new FlatButton { Text = text, Fill = Theme.Surface, TextColor = textColor, HoverFill = ColorTranslator.FromHtml("#EDF1F6"), PressFill = ColorTranslator.FromHtml("#E0E5EC"), Outline = true, OutlineColor = outline }; }
+            private FlatButton MakeOutline(string text, Color textColor, Color outline) { return new FlatButton { Text = text, Fill = Theme.Surface, TextColor = textColor, HoverFill = Theme.SurfaceHover, PressFill = Theme.SurfacePress, Outline = true, OutlineColor = outline }; }
 
             public void Load(DayRule rule)
             {

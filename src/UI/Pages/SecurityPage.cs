@@ -201,8 +201,8 @@ namespace KidsPCGuard.UI.Pages
                 Text = "打开数据目录",
                 Fill = Theme.Surface, TextColor = Theme.Text,
                 Outline = true, OutlineColor = Theme.BorderStrong,
-                HoverFill = ColorTranslator.FromHtml("#EDF1F6"),
-                PressFill = ColorTranslator.FromHtml("#E0E5EC")
+                HoverFill = Theme.SurfaceHover,
+                PressFill = Theme.SurfacePress
             };
             bOpenData.Click += delegate { OpenPath(Paths.DataDir); };
             card6.Controls.Add(bOpenData);
@@ -211,8 +211,8 @@ namespace KidsPCGuard.UI.Pages
                 Text = "打开日志目录",
                 Fill = Theme.Surface, TextColor = Theme.Text,
                 Outline = true, OutlineColor = Theme.BorderStrong,
-                HoverFill = ColorTranslator.FromHtml("#EDF1F6"),
-                PressFill = ColorTranslator.FromHtml("#E0E5EC")
+                HoverFill = Theme.SurfaceHover,
+                PressFill = Theme.SurfacePress
             };
             bOpenLog.Click += delegate { OpenPath(Paths.LogDir); };
             card6.Controls.Add(bOpenLog);
@@ -530,7 +530,7 @@ namespace KidsPCGuard.UI.Pages
             // A configured port outside 1024–65535 is not trusted for display; the summary then
             // shows the fallback port instead, so the address shown may differ from the stored
             // value.
-            int port = (c.LanBoardPort >= 1024 && c.LanBoardPort <= 65535) ? c.LanBoardPort : 29518;
+            int port = (c.LanBoardPort >= 1024 && c.LanBoardPort <= 65535) ? c.LanBoardPort : LanBoardServer.DefaultPort;
             string window = LanBoardServer.OpenWindowText(c);
             string windowLine = window.Length > 0 ? "开放时段 " + window : "全天开放";
             if (!c.LanBoardEnabled)
@@ -645,7 +645,7 @@ namespace KidsPCGuard.UI.Pages
             Load();
             Msg.Info(this, "已开启",
                 "局域网看板已开启，重启程序后开始监听。\n地址可以在「关于」页的「运行状态」里看到（形如 http://192.168.x.x:"
-                    + (c.LanBoardPort >= 1024 && c.LanBoardPort <= 65535 ? c.LanBoardPort : 29518) + "）。");
+                    + (c.LanBoardPort >= 1024 && c.LanBoardPort <= 65535 ? c.LanBoardPort : LanBoardServer.DefaultPort) + "）。");
         }
 
         /// <summary>

@@ -72,8 +72,8 @@ namespace KidsPCGuard.UI.Pages
             export.TextColor = Theme.Text;
             export.Outline = true;
             export.OutlineColor = Theme.BorderStrong;
-            export.HoverFill = ColorTranslator.FromHtml("#EDF1F6");
-            export.PressFill = ColorTranslator.FromHtml("#E0E5EC");
+            export.HoverFill = Theme.SurfaceHover;
+            export.PressFill = Theme.SurfacePress;
             export.Click += delegate { Export(); };
             bar.Controls.Add(export);
             _bar = bar;
@@ -266,7 +266,7 @@ namespace KidsPCGuard.UI.Pages
                 _rangeBtns[i].TextColor = act ? Color.White : Theme.TextMuted;
                 _rangeBtns[i].Outline = !act;
                 _rangeBtns[i].OutlineColor = Theme.BorderStrong;
-                _rangeBtns[i].HoverFill = act ? Theme.AccentDark : ColorTranslator.FromHtml("#EDF1F6");
+                _rangeBtns[i].HoverFill = act ? Theme.AccentDark : Theme.SurfaceHover;
             }
             LayoutAll();
         }
