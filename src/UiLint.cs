@@ -9,7 +9,7 @@ using KidsPCGuard.UI;
 namespace KidsPCGuard
 {
     // -------------------------------------------------------------------
-    // 界面布局回归审计（--lint-ui）
+    // 界面布局回归审计（--lint）
     // -------------------------------------------------------------------
     // 构造完整界面 + 把每个页面都显示一遍，扫描可见控件树，找出
     // “布局上会出问题”的控件（文字/数字被裁掉、按钮过窄、尺寸塌陷等）。
@@ -127,7 +127,7 @@ namespace KidsPCGuard
         }
 
         // ------------------------------------------------------------------
-        // 首次运行两步窗体（原型 Step1 / Step2）
+        // 首次运行两步窗体
         // ------------------------------------------------------------------
         // UiLint.Walk 从 ShellForm 往下遍历，抓不到首次运行窗口（它不是 ShellForm 的子控件）。
         // 而这两个窗口正是用户第一次勾选家长控制时看到的界面，必须单独审计，
@@ -282,9 +282,7 @@ namespace KidsPCGuard
                 if (w > b.Width - 4)
                     problems.Add(pageName + " / 按钮 \"" + Short(b.Text) + "\" 需要 " + w +
                                  "px，按钮只有 " + b.Width + "px（文字会溢出）");
-                int needH = TextRenderer.MeasureText(b.Text, b.Font,
-                    new Size(int.MaxValue, int.MaxValue),
-                    TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height + 6;
+                int needH = sz.Height + 6;
                 if (needH > b.Height)
                     problems.Add(pageName + " / 按钮 \"" + Short(b.Text) + "\" 需要 " + needH +
                                  "px 高，按钮只有 " + b.Height + "px（文字被裁）");

@@ -45,8 +45,7 @@ namespace KidsPCGuard.UI
             Font = Theme.Body;
             // Bounds are taken once at construction, so a later change of resolution is not
             // followed.
-            Rectangle screen = Screen.PrimaryScreen.Bounds;
-            Bounds = screen;
+            Bounds = Screen.PrimaryScreen.Bounds;
 
             BuildUi();
 

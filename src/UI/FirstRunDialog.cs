@@ -50,7 +50,6 @@ namespace KidsPCGuard.UI
             MaximizeBox = false;
             TopMost = true;
             FormBorderStyle = FormBorderStyle.FixedSingle;
-            MaximizeBox = false;
 
             _page = new Panel();
             _page.Dock = DockStyle.Fill;

@@ -12,14 +12,14 @@ namespace KidsPCGuard.UI.Pages
     /// </summary>
     internal sealed class AboutPage : PageBase
     {
-        private readonly Core.GuardEngine _engine;
+        private readonly GuardEngine _engine;
         private readonly Label _status;
         private readonly Label _detail;
         private Label _ver;
         private FlatButton _updateBtn;
         private FlatButton _consoleBtn;  // "打开管理端" 按钮，参与右对齐
 
-        public AboutPage(Core.GuardEngine engine)
+        public AboutPage(GuardEngine engine)
         {
             _engine = engine;
             AutoScroll = true;
@@ -37,10 +37,9 @@ namespace KidsPCGuard.UI.Pages
             var info = new Label { Text = "KidsPCGuard 家长管控", Font = new Font(Theme.Family, 15f, FontStyle.Bold), ForeColor = Theme.Text, BackColor = Color.Transparent, AutoSize = false };
             info.SetBounds(22, 14, 500, 30);
             p.Controls.Add(info);
-            var ver = new Label { Text = "版本 " + TrimVersion(Core.UpdateService.CurrentVersion) + "　|　适配 Windows 10 / 11 (64 位)　|　零外部依赖", Font = Theme.Small, ForeColor = Theme.TextFaint, BackColor = Color.Transparent, AutoSize = false };
-            ver.SetBounds(22, 48, 700, 20);
-            p.Controls.Add(ver);
-            _ver = ver;
+            _ver = new Label { Text = "版本 " + TrimVersion(UpdateService.CurrentVersion) + "　|　适配 Windows 10 / 11 (64 位)　|　零外部依赖", Font = Theme.Small, ForeColor = Theme.TextFaint, BackColor = Color.Transparent, AutoSize = false };
+            _ver.SetBounds(22, 48, 700, 20);
+            p.Controls.Add(_ver);
             _status = new Label { Font = Theme.Small, ForeColor = Theme.Success, BackColor = Color.Transparent, AutoSize = false };
             _status.SetBounds(22, 74, 700, 20);
             p.Controls.Add(_status);
@@ -153,9 +152,9 @@ namespace KidsPCGuard.UI.Pages
         {
             // The parent password is asked before any network request or download.
             if (!PasswordDialog.Ask(this, "检查更新", "升级需要家长密码。", true)) return;
-            string cur = Core.UpdateService.CurrentVersion;
+            string cur = UpdateService.CurrentVersion;
             var cfg = _engine.Store.Current;
-            string url = Core.UpdateService.ResolveManifestUrl(cfg, DeviceIdentity.Get(), cfg.UpdateChannel);
+            string url = UpdateService.ResolveManifestUrl(cfg, DeviceIdentity.Get(), cfg.UpdateChannel);
             // An empty string here means no update address is configured.
             if (url.Length == 0)
             {
@@ -166,7 +165,7 @@ namespace KidsPCGuard.UI.Pages
                 return;
             }
             int httpStatus;
-            UpdateInfo info = Core.UpdateService.FetchManifest(url, out httpStatus);
+            UpdateInfo info = UpdateService.FetchManifest(url, out httpStatus);
             // A null manifest with any status other than 404, including no response at all, is
             // reported as an unreachable server.
             if (info == null)
@@ -179,8 +178,8 @@ namespace KidsPCGuard.UI.Pages
                 return;
             }
 
-            bool newer = Core.UpdateService.HasUpdate(info, cur);
-            bool forced = Core.UpdateService.MustUpdate(info, cur);
+            bool newer = UpdateService.HasUpdate(info, cur);
+            bool forced = UpdateService.MustUpdate(info, cur);
 
             if (!newer && !forced)
             {
@@ -200,7 +199,7 @@ namespace KidsPCGuard.UI.Pages
 
             // Only a lower manifest version adds a rollback note. Confirmation and install
             // continue the same way.
-            bool downgrade = Core.UpdateService.CompareVersion(info.Version, cur) < 0;
+            bool downgrade = UpdateService.CompareVersion(info.Version, cur) < 0;
             string head = forced
                 ? "云端要求至少 " + info.MinVersion + "，你现在是 " + cur + "，需要升级到 " + info.Version + "。"
                 : "新版本 " + info.Version + " 可用（当前 " + cur + "）。";
@@ -216,7 +215,7 @@ namespace KidsPCGuard.UI.Pages
             UseWaitCursor = true;
             _updateBtn.Text = "下载中…";
             string path;
-            try { path = Core.UpdateService.DownloadInstaller(info.Url, info.Version, info.Sha256,
+            try { path = UpdateService.DownloadInstaller(info.Url, info.Version, info.Sha256,
                 pct => { _updateBtn.Text = pct < 0 ? "下载中…" : "下载 " + pct + "%"; _updateBtn.Refresh(); }); }
             finally
             {
@@ -243,7 +242,7 @@ namespace KidsPCGuard.UI.Pages
             }
 
             // 两阶段升级：升级程序独立运行，主程序必须退出让出文件句柄。
-            if (Core.UpdateService.BeginTwoPhaseUpgrade(path))
+            if (UpdateService.BeginTwoPhaseUpgrade(path))
             {
                 Log.Info("两阶段升级已发起，主程序退出让出文件句柄");
                 // Errors from stopping the engine are ignored, so the process always exits once

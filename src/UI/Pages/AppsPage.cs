@@ -346,7 +346,6 @@ namespace KidsPCGuard.UI.Pages
             ClientSize = new Size(520, 520);
             Font = Theme.Body;
             ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
             Text = "选择程序";
 
             Label t = new Label();

@@ -101,7 +101,6 @@ namespace KidsPCGuard.UI.Pages
             _bonusList.Columns.Add("生效范围", 200);
             _bonusList.Columns.Add("备注", 200);
             _bonusList.Columns.Add("添加时间", 150);
-            _bonusList.View = View.Details;
             bonusCard.Controls.Add(_bonusList);
             var rmBtn = new FlatButton { Text = "撤销选中", Fill = ColorTranslator.FromHtml("#EEF1F5"), TextColor = Theme.TextMuted, HoverFill = ColorTranslator.FromHtml("#E3E7ED"), PressFill = ColorTranslator.FromHtml("#D8DDE5") };
             rmBtn.SetBounds(18, 214, 96, 32); rmBtn.Click += (s, e) => RemoveBonus(); bonusCard.Controls.Add(rmBtn);
@@ -406,7 +405,7 @@ namespace KidsPCGuard.UI.Pages
                 if (!(c is FlatButton b)) continue;
                 // The extra 28 px matches the 14 px left and right padding set on each preset
                 // button.
-                b.Width = System.Windows.Forms.TextRenderer.MeasureText(b.Text, b.Font).Width + 28;
+                b.Width = TextRenderer.MeasureText(b.Text, b.Font).Width + 28;
                 // A button wraps only if it is not already first on its row, so a button wider
                 // than the bar still gets its own row instead of looping.
                 if (x > 0 && x + b.Width > bw) { x = 0; row++; h = 0; }
@@ -452,7 +451,7 @@ namespace KidsPCGuard.UI.Pages
                 _idx = MakeLabel(((int)day).ToString(), Theme.NumeralSm, ColorTranslator.FromHtml("#C9D2E0"));
                 _name = MakeLabel(SchedulePage.DayNames[(int)day], Theme.H3, Theme.Text);
                 // Sunday (0) and Saturday are tagged as weekend, the same split ApplyPreset uses.
-                _weekendTag = MakeLabel(day == DayOfWeek.Saturday || (int)day == 0 ? "周末" : "工作日", Theme.Tiny, Theme.TextFaint);
+                _weekendTag = MakeLabel(day == DayOfWeek.Saturday || day == DayOfWeek.Sunday ? "周末" : "工作日", Theme.Tiny, Theme.TextFaint);
                 _enabled = new ToggleSwitch();
                 _enabled.ValueChanged += (o, e) => NotifyChanged();
                 _enabledLabel = MakeLabel("启用", Theme.Small, Theme.TextMuted);
@@ -464,7 +463,6 @@ namespace KidsPCGuard.UI.Pages
                 foreach (int p in presets)
                 {
                     var b = MakeOutline(p == 0 ? "不限" : p.ToString(CultureInfo.InvariantCulture), Theme.TextMuted, Theme.Border);
-                    b.Text = p == 0 ? "不限" : p.ToString(CultureInfo.InvariantCulture);
                     b.Font = Theme.Tiny; b.Tag = p;
                     // Each handler keeps its own p, so a button sets its own preset value. 0 is
                     // the "no limit" button.
@@ -516,7 +514,7 @@ namespace KidsPCGuard.UI.Pages
                 _enabledLabel.SetBounds(x + 124, 20, 52, 22);
                 int lx = x + 186;
                 // 先量出「每天上限」文字的真实宽度
-                int limitW = System.Windows.Forms.TextRenderer.MeasureText(_limitLabel.Text, _limitLabel.Font).Width + 4;
+                int limitW = TextRenderer.MeasureText(_limitLabel.Text, _limitLabel.Font).Width + 4;
                 _limitLabel.SetBounds(lx, 18, limitW, 24);
                 int limitX = lx + limitW + 8;
                 _limit.SetBounds(limitX, 14, 160, 38);
@@ -525,7 +523,7 @@ namespace KidsPCGuard.UI.Pages
                 int preset = 0;
                 // Total width of all quick buttons: text + 18 each, with a 6 px gap between them.
                 // The trailing gap is removed on the next line.
-                foreach (var b in _quickBtns) preset += System.Windows.Forms.TextRenderer.MeasureText(b.Text, b.Font).Width + 18 + 6;
+                foreach (var b in _quickBtns) preset += TextRenderer.MeasureText(b.Text, b.Font).Width + 18 + 6;
                 preset -= 6;
                 // The presets are shown all together or not at all. They appear only if the whole
                 // set fits to the right of the limit stepper.
@@ -535,7 +533,7 @@ namespace KidsPCGuard.UI.Pages
                     _quickBtns[i].Visible = showPresets;
                     if (showPresets)
                     {
-                        _quickBtns[i].Width = System.Windows.Forms.TextRenderer.MeasureText(_quickBtns[i].Text, _quickBtns[i].Font).Width + 18;
+                        _quickBtns[i].Width = TextRenderer.MeasureText(_quickBtns[i].Text, _quickBtns[i].Font).Width + 18;
                         _quickBtns[i].SetBounds(lx, 16, _quickBtns[i].Width, 30);
                         lx += _quickBtns[i].Width + 6;
                     }
@@ -543,13 +541,13 @@ namespace KidsPCGuard.UI.Pages
 
                 // The chip area never drops below 120 px, even when the row is narrow.
                 int addBtnW = 100; int labelW = 92; int chipsW = Math.Max(120, w - x - labelW - addBtnW - x);
-                _periodLabel.SetBounds(x, 58, labelW - 6, 26); _periodLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+                _periodLabel.SetBounds(x, 58, labelW - 6, 26); _periodLabel.TextAlign = ContentAlignment.MiddleRight;
                 _addPeriod.SetBounds(w - addBtnW - x, 56, addBtnW, 28);
                 _chips.SetBounds(x + labelW, 54, chipsW, 30); _chips.LayoutChips(chipsW);
 
                 int forbW = 104;
                 int forbLabelW = 92; int forbChipsW = Math.Max(120, w - x - forbLabelW - forbW - x);
-                _forbiddenLabel.SetBounds(x, 94, forbLabelW - 6, 26); _forbiddenLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+                _forbiddenLabel.SetBounds(x, 94, forbLabelW - 6, 26); _forbiddenLabel.TextAlign = ContentAlignment.MiddleRight;
                 _addForbidden.SetBounds(w - forbW - x, 92, forbW, 28);
                 _forbiddenChips.SetBounds(x + forbLabelW, 90, forbChipsW, 30); _forbiddenChips.LayoutChips(forbChipsW);
 
@@ -599,7 +597,7 @@ namespace KidsPCGuard.UI.Pages
                 LayoutRow(Width);
             }
 
-            private static Label Placeholder(string text) { return new Label { Text = text, Font = Theme.Tiny, ForeColor = Theme.TextFaint, BackColor = Color.Transparent, AutoSize = false, Height = 28, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Tag = "fill" }; }
+            private static Label Placeholder(string text) { return new Label { Text = text, Font = Theme.Tiny, ForeColor = Theme.TextFaint, BackColor = Color.Transparent, AutoSize = false, Height = 28, TextAlign = ContentAlignment.MiddleLeft, Tag = "fill" }; }
 
             private static Chip MakeChip(string text, Color fill, Color stroke, Color fg, EventHandler click, EventHandler remove) { var chip = new Chip(); chip.ChipText = text; chip.Fill = fill; chip.Stroke = stroke; chip.TextColor = fg; chip.Clicked += (o, e) => { if (click != null) click(chip, EventArgs.Empty); }; chip.Removed += (o, e) => { if (remove != null) remove(chip, EventArgs.Empty); }; return chip; }
 
@@ -653,9 +651,8 @@ namespace KidsPCGuard.UI.Pages
 
             private void UpdateSummary()
             {
-                string s = "";
                 // HumanDuration is given seconds, so 90 minutes is passed as 5400.
-                s = _limit.Value == 0 ? "每天不限时长" : "每天 " + _limit.Value + " 分钟（" + TimeEngine.HumanDuration(_limit.Value * 60) + "）";
+                string s = _limit.Value == 0 ? "每天不限时长" : "每天 " + _limit.Value + " 分钟（" + TimeEngine.HumanDuration(_limit.Value * 60) + "）";
                 // A disabled day replaces the limit text. Forbidden periods are still listed after
                 // it.
                 if (!_enabled.Value) s = "当天不限制（已关闭）";

@@ -287,8 +287,7 @@ namespace KidsPCGuard.UI.Pages
                 // The edit button sits beside the row title and is brought to the front so the
                 // full-width description label cannot cover it.
                 b.SetBounds(360, y - 2, 72, 32);
-                Action click = onClick;
-                b.Click += delegate { click(); };
+                b.Click += delegate { onClick(); };
                 parent.Controls.Add(b);
                 b.BringToFront();
             }
